@@ -163,7 +163,7 @@ namespace fpa_model
 		/// <typeparam name="T">The PackageXml objects.</typeparam>
 		/// <param name="obj">The objects.</param>
 		/// <param name="file">The file path to write the XML to.</param>
-		private static void Serialize<T>(T obj, string file)
+		internal static void Serialize<T>(T obj, string file)
 		{
 			var settings = new XmlWriterSettings()
 			{
@@ -189,7 +189,7 @@ namespace fpa_model
 		/// <typeparam name="T">The PackageXML objects.</typeparam>
 		/// <param name="obj">The list of PackageXML objects.</param>
 		/// <returns>The Packages.xml sseialized to a string that has been escaped using UTF-8.</returns>
-		private static string SerializeToString<T>(T obj)
+		internal static string SerializeToString<T>(T obj)
 		{
 			XmlSerializer serializer = new XmlSerializer(typeof(T));
 			var ns = new XmlSerializerNamespaces();
@@ -221,7 +221,7 @@ namespace fpa_model
 		/// <typeparam name="T">The PackageXml type.</typeparam>
 		/// <param name="file">The file path.</param>
 		/// <returns>The deserialized package.</returns>
-		private static T Deserialize<T>(string file)
+		internal static T Deserialize<T>(string file)
 			where T : class
 		{
 			XmlSerializer serializer = new XmlSerializer(typeof(T));
@@ -230,10 +230,11 @@ namespace fpa_model
 			var windows1252 = "encoding=\"Windows-1252\"?>";
 			// Only the first line is checked for the exact text encoding="Windows-1252"?>. A
 			// different case or quoting falls through to the default reader. An empty file makes
-			// First throw InvalidOperationException. On .NET 6, GetEncoding(1252) needs the
-			// code-pages provider registered, or it throws.
+			// First throw InvalidOperationException. GetEncoding(1252) needs the code-pages
+			// provider, so it is registered first.
 			if (File.ReadLines(file).First().Contains(windows1252))
 			{
+				Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 				using (StreamReader reader = new StreamReader(file, System.Text.Encoding.GetEncoding(1252)))
 					return (T)serializer.Deserialize(reader)!;
 			}
