@@ -140,3 +140,19 @@ namespace lw.log
         }
     }
 }
+
+namespace lw.log
+{
+    /// <summary>
+    /// The folder, named by HOST_STANDIN, where the stand-ins keep the Windows host's state.
+    /// </summary>
+    internal static class HostStandIn
+    {
+        public static string Folder(string name)
+        {
+            var root = Environment.GetEnvironmentVariable("HOST_STANDIN") ??
+                       throw new InvalidOperationException("HOST_STANDIN is not set, source stubs/host.env");
+            return Directory.CreateDirectory(Path.Combine(root, name)).FullName;
+        }
+    }
+}

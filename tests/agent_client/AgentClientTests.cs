@@ -7,20 +7,8 @@ namespace fpa.tests.agent_client
 {
     public class AgentClientTests
     {
-        private static (int, string) Run(params string[] args)
-        {
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                return (global::agent_client.Program.Main(args), output.ToString());
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-        }
+        private static (int Code, string Output) Run(params string[] args) =>
+            ProgramRun.Capture(() => global::agent_client.Program.Main(args));
 
         [Fact]
         public void CreateArgFile_EncryptsTheCredentialsThatGetStatusReadsBack()
