@@ -60,7 +60,9 @@ namespace package_create
                     Arguments? a = o as Arguments;
                     if (a == null)
                         throw new System.Exception("input arguments cannot be null");
-                    // With no Crypto value, null is returned and the file is read as plain text.
+                    // A key with no Crypto value means Encrypt, as in Save. With neither, null is
+                    // returned and the file is read as plain text.
+                    a.Crypto ??= a.CryptoKey != null ? CryptoType.Encrypt : null;
                     if (a.Crypto.HasValue)
                     {
                         switch (a.Crypto)

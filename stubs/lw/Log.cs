@@ -30,6 +30,7 @@ namespace lw.log
         public const string DefaultLogPath = "%temp%\\fpa";
         private static readonly object sync = new object();
         private static string? logFile;
+        private static bool noLogFile;
 
         /// <summary>
         /// The lowest level written; null means Debug.
@@ -101,7 +102,18 @@ namespace lw.log
             {
                 if (level == null || level >= lw.log.LogLevel.Info)
                     Console.Error.WriteLine(message);
-                File.AppendAllText(GetLogFile(), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level?.ToString() ?? "Always",-6} {message}{Environment.NewLine}");
+                if (noLogFile)
+                    return;
+                try
+                {
+                    File.AppendAllText(GetLogFile(), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level?.ToString() ?? "Always",-6} {message}{Environment.NewLine}");
+                }
+                catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
+                {
+                    // Logging goes on to the console alone.
+                    noLogFile = true;
+                    Console.Error.WriteLine($"cannot write the log file under '{LogPath ?? DefaultLogPath}': {exception.Message}");
+                }
             }
         }
 

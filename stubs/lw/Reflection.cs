@@ -40,6 +40,17 @@ namespace lw.system.reflection
         }
     }
 
+    public static class PrinterExtensions
+    {
+        /// <summary>
+        /// Prints obj under its type's name.
+        /// </summary>
+        public static void Print(this object obj, TextWriter writer)
+        {
+            Printer.Print(obj, writer, obj.GetType().Name);
+        }
+    }
+
     public static class Copier
     {
         /// <summary>

@@ -18,6 +18,15 @@ namespace lw.system.validation
                 FileExists(path, name);
         }
 
+        /// <summary>
+        /// A file that, when given, need not exist yet, but is not a folder.
+        /// </summary>
+        public static void OptionalFile(string name, string? path)
+        {
+            if (!string.IsNullOrEmpty(path) && Directory.Exists(LocalPath.From(path)))
+                throw new ArgumentException($"{name} : '{path}' is a folder");
+        }
+
         public static void FileExists(string? path, string name)
         {
             IsNotNullOrEmpty(path, name);

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using Xunit;
@@ -12,28 +11,9 @@ namespace fpa.tests.system_restore
     /// </summary>
     public class SystemRestoreTests : IDisposable
     {
-        private readonly string hostStandIn = Environment.GetEnvironmentVariable("HOST_STANDIN")!;
-        private readonly string folder = Directory.CreateTempSubdirectory("fpa-host").FullName;
+        private readonly HostStandIn host = new HostStandIn();
 
-        public SystemRestoreTests() => SetHostStandIn(folder);
-
-        public void Dispose()
-        {
-            SetHostStandIn(hostStandIn);
-            Directory.Delete(folder, true);
-        }
-
-        /// <summary>
-        /// For the program and for the native SrClient stand-in, which reads the process environment.
-        /// </summary>
-        private static void SetHostStandIn(string value)
-        {
-            Environment.SetEnvironmentVariable("HOST_STANDIN", value);
-            setenv("HOST_STANDIN", value, 1);
-        }
-
-        [DllImport("libc")]
-        private static extern int setenv(string name, string value, int overwrite);
+        public void Dispose() => host.Dispose();
 
         private static (int Code, string Output) Run(params string[] args) =>
             ProgramRun.Capture(() => global::system_restore.Program.Main(args));
@@ -98,7 +78,7 @@ namespace fpa.tests.system_restore
         public void RestartIsRecorded()
         {
             Assert.Equal(0, Run("Restart", "/WaitSec", "5").Code);
-            var log = Path.Combine(folder, "shutdown.log");
+            var log = Path.Combine(host.Folder, "shutdown.log");
             for (var i = 0; i < 50 && !File.Exists(log); i++)
                 Thread.Sleep(100);
             Assert.Contains("shutdown -f -r -t 5", File.ReadAllText(log));
