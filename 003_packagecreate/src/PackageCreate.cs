@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using garretec.cloud.io;
+using garretec.cloud.io.AmazonS3;
 using lw.log;
 using lw.system.io;
 using lw.system.reflection;
@@ -274,6 +275,22 @@ namespace package_create
         public static void GetIo(string path, string username, string password, string customStorageUrl, out IStorageDirectory storageDir, out IStorageFile storageFile)
         {
             Log.MethodParams(path, username, customStorageUrl);
+            if (path.StartsWith("s3://", StringComparison.InvariantCultureIgnoreCase))
+            {
+                var configuration = new S3Configuration();
+                if (!string.IsNullOrEmpty(customStorageUrl))
+                {
+                    configuration.ServiceUrl = customStorageUrl;
+                }
+                // The username IAM takes the SDK's own credentials instead of keys.
+                var credential = username == "IAM" ? new NullS3Credential() : new S3Credential { AccessKey = username, SecretKey = password };
+                var s3Storage = new S3Storage(configuration, credential);
+                storageDir = s3Storage;
+                storageFile = s3Storage;
+                // A missing bucket fails here, before anything is staged.
+                storageDir.Exists(path);
+                return;
+            }
             if (CPath.IsCloud(path))
             {
                 throw new NotSupportedException($"storage of '{path}' is not supported");

@@ -166,7 +166,7 @@ namespace lw.arg_parser
 
         public static T? Read<T>(string file, Func<string, string>? decryptor)
         {
-            var result = JsonSerializerUtil.DeserializeString<T>(File.ReadAllText(LocalPath.From(file)));
+            var result = JsonSerializerUtil.DeserializeString<T>(File.ReadAllText(file));
             if (result != null && decryptor != null)
             {
                 foreach (var property in CryptedProperties(result.GetType()))
@@ -189,10 +189,8 @@ namespace lw.arg_parser
                         node[property.Name] = encryptor(value);
                 }
             }
-            var path = LocalPath.From(file);
-            var folder = Path.GetDirectoryName(Path.GetFullPath(path));
-            Directory.CreateDirectory(folder!);
-            File.WriteAllText(path, node.ToJsonString(JsonSerializerUtil.Options));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
+            File.WriteAllText(file, node.ToJsonString(JsonSerializerUtil.Options));
             Log.Debug($"saved arg file '{file}'");
         }
 

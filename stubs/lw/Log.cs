@@ -141,7 +141,7 @@ namespace lw.log
     }
 
     /// <summary>
-    /// Windows paths as the code writes them (%temp%\fpa) made usable on this host.
+    /// The log path as the code writes it (%temp%\fpa) made usable on this host.
     /// </summary>
     internal static class LocalPath
     {

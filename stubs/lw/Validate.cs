@@ -1,7 +1,6 @@
 // Replacement of the maker's lw.system.validation.
 #nullable enable
 
-using lw.log;
 using System;
 using System.IO;
 
@@ -23,14 +22,17 @@ namespace lw.system.validation
         /// </summary>
         public static void OptionalFile(string name, string? path)
         {
-            if (!string.IsNullOrEmpty(path) && Directory.Exists(LocalPath.From(path)))
+            if (!string.IsNullOrEmpty(path) && Directory.Exists(path))
                 throw new ArgumentException($"{name} : '{path}' is a folder");
         }
 
+        /// <summary>
+        /// A local file; a storage path such as s3://bucket/key is checked by its storage.
+        /// </summary>
         public static void FileExists(string? path, string name)
         {
             IsNotNullOrEmpty(path, name);
-            if (!System.IO.File.Exists(LocalPath.From(path!)))
+            if (!path!.Contains("://") && !System.IO.File.Exists(path))
                 throw new FileNotFoundException($"{name} : '{path}' does not exist");
         }
 

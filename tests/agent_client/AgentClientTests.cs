@@ -13,7 +13,8 @@ namespace fpa.tests.agent_client
         [Fact]
         public void CreateArgFile_EncryptsTheCredentialsThatGetStatusReadsBack()
         {
-            var file = Path.Combine(Directory.CreateTempSubdirectory("fpa-client").FullName, "a.json");
+            using var host = new HostStandIn();
+            var file = Path.Combine(host.Folder, "a.json");
             var (code, _) = Run("Create", "ArgFile", "/ArgFile", file, "/CryptoKey", "k", "/AgentAddress", "https://localhost:1",
                 "/AgentUsername", "u", "/AgentPassword", "p", "/Name", "n");
             Assert.Equal(0, code);

@@ -59,7 +59,8 @@ namespace fpa.tests.lw
         [Fact]
         public void ArgFile_EncryptsCryptedValuesAndTheCommandLineWins()
         {
-            var file = Path.Combine(Directory.CreateTempSubdirectory("fpa-args").FullName, "args.json");
+            using var host = new HostStandIn();
+            var file = Path.Combine(host.Folder, "args.json");
             var saved = Args.Parse<Sample>(new[] { "/Name", "saved", "/SizeGb", "10", "/Password", "secret", "/ArgFile", file });
             ArgFile.Save(saved, o => ((Sample)o).ArgFile!, _ => input => FpCrypto.Encrypt(input, "key"));
 

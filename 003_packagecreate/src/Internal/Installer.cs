@@ -14,6 +14,11 @@ namespace package_create.Internal
     public static class Installer
     {
         /// <summary>
+        /// Beside an installer's copy, its arguments, for the call to home.
+        /// </summary>
+        public const string ArgsFileName = "installer.args";
+
+        /// <summary>
         /// Returns the installer's exit code. Throws InstallerTimeoutException when it runs past
         /// timeoutMs, and InstallerExitCodeException when it exits with another code than expected.
         /// </summary>
@@ -44,6 +49,11 @@ namespace package_create.Internal
                 tempFile = Path.Combine(copyDir, Path.GetFileName(installerFilePath));
                 File.Copy(installerFilePath, tempFile);
                 tempDir = copyDir;
+            }
+
+            if (tempDir != null)
+            {
+                File.WriteAllText(Path.Combine(tempDir, ArgsFileName), installerArgs ?? "");
             }
 
             var fileName = tempFile ?? installerFilePath;

@@ -1,10 +1,20 @@
 using System;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using lw.log;
+using lw.system.net;
+using pu_model;
 
 namespace package_create.Internal
 {
     public static class Receiver
     {
+        /// <summary>
+        /// Tells the PU server which installer was packaged: its file name, arguments, size and hash.
+        /// Nothing with noCallToHome or when no copy of the installer was made.
+        /// </summary>
         public static void CallToHome(bool? noCallToHome, string tempDir, string installerCopyFilePath, string puAddress, string puUsername, string puPassword)
         {
             Log.MethodParams(noCallToHome, tempDir, installerCopyFilePath, puAddress, puUsername);
@@ -12,7 +22,18 @@ namespace package_create.Internal
             {
                 return;
             }
-            throw new NotSupportedException("no PU server client here yet");
+            var argsFile = Path.Combine(tempDir, Installer.ArgsFileName);
+            using var stream = File.OpenRead(installerCopyFilePath);
+            var installerInfo = new InstallerInfo
+            {
+                FileName = Path.GetFileName(installerCopyFilePath),
+                Arguments = File.Exists(argsFile) ? File.ReadAllText(argsFile) : null,
+                Size = stream.Length,
+                Sha1 = Convert.ToHexString(SHA1.HashData(stream))
+            };
+            using var client = new JsonAwareWebClient(puAddress);
+            client.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{puUsername}:{puPassword}"));
+            client.Post("api/callhome", installerInfo);
         }
     }
 }
