@@ -10,7 +10,7 @@ namespace fpa.tests
     /// </summary>
     internal sealed class HostStandIn : IDisposable
     {
-        private static readonly string[] Names = { "HOST_STANDIN", "temp", "TMPDIR", "userprofile", "UserProfile" };
+        private static readonly string[] Names = { "HOST_STANDIN", "temp", "TMPDIR", "userprofile", "UserProfile", "ProgramData" };
         private readonly string?[] saved = Array.ConvertAll(Names, Environment.GetEnvironmentVariable);
 
         public HostStandIn()
@@ -18,7 +18,7 @@ namespace fpa.tests
             Folder = Directory.CreateTempSubdirectory("fpa-host").FullName;
             Profile = Directory.CreateDirectory(Path.Combine(Folder, "Users", "test")).FullName;
             var temp = Directory.CreateDirectory(Path.Combine(Folder, "temp")).FullName;
-            Set(new[] { Folder, temp, temp, Profile, Profile });
+            Set(new[] { Folder, temp, temp, Profile, Profile, Path.Combine(Folder, "ProgramData") });
         }
 
         public string Folder { get; }

@@ -51,7 +51,7 @@ namespace agent_service {
 
         public int? ReleaseResourceDelayMs { get; set; }
         public string CertificateFile { get; set; }
-        [PrintMask] public string CertificatePassword { get; set; }
+        [PrintMask, Arg("CertPassword")] public string CertificatePassword { get; set; }
     }
 
 
@@ -78,7 +78,7 @@ namespace agent_service {
 
         public int? ReleaseResourceDelayMs { get; set; }
         public string CertificateFile { get; set; }
-        [PrintMask] public string CertificatePassword { get; set; }
+        [PrintMask, Arg("CertPassword")] public string CertificatePassword { get; set; }
 
         public string PrimaryAddress { get; set; }
         public string PrimaryUsername { get; set; }
@@ -109,7 +109,7 @@ namespace agent_service {
 
         public int? ReleaseResourceDelayMs { get; set; }
         public string CertificateFile { get; set; }
-        [PrintMask] public string CertificatePassword { get; set; }
+        [PrintMask, Arg("CertPassword")] public string CertificatePassword { get; set; }
     }
 
 

@@ -22,7 +22,7 @@ namespace fpa_installer {
         /// </summary>
         public bool? NoAuth { get; set; }
         public string? CertificateFile { get; set; }
-        [PrintMask]
+        [PrintMask, lw.arg_parser.Arg("CertPassword")]
         public string? CertificatePassword { get; set; }
         public bool? AcceptEula { get; set; }
     }

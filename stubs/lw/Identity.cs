@@ -5,7 +5,7 @@ using System;
 
 namespace lw.system.security.principal
 {
-    public static class Identity
+    public static partial class Identity
     {
         /// <summary>
         /// True for an elevated process: root on this host.

@@ -23,6 +23,22 @@ namespace lw.system.service_process
         Disabled
     }
 
+    /// <summary>
+    /// How a service starts, as Install is given it.
+    /// </summary>
+    public enum ServiceBootFlag
+    {
+        AutoStart,
+        DemandStart,
+        Disabled
+    }
+
+    public enum ServiceState
+    {
+        Stopped,
+        Running
+    }
+
     public static class Service
     {
         /// <summary>
@@ -33,6 +49,68 @@ namespace lw.system.service_process
             ["swprv"] = ServiceStartMode.Manual,
             ["VSS"] = ServiceStartMode.Manual
         };
+
+        public static void Install(string serviceName, string executablePath, string displayName, string description, ServiceBootFlag bootFlag,
+            string? username, string? password)
+        {
+            Log.MethodParams(serviceName, executablePath, displayName, description, bootFlag, username);
+            if (File.Exists(FileOf(serviceName)))
+                throw new InvalidOperationException($"service '{serviceName}' already exists");
+            Save(new ServiceRecord
+            {
+                Name = serviceName,
+                Path = executablePath,
+                DisplayName = displayName,
+                Description = description,
+                // No account is the LocalSystem account.
+                Account = string.IsNullOrEmpty(username) ? "LocalSystem" : username,
+                StartMode = bootFlag switch
+                {
+                    ServiceBootFlag.AutoStart => ServiceStartMode.Automatic,
+                    ServiceBootFlag.Disabled => ServiceStartMode.Disabled,
+                    _ => ServiceStartMode.Manual
+                }
+            });
+        }
+
+        /// <summary>
+        /// Stops the service, waiting up to timeoutInMs, and removes it.
+        /// </summary>
+        public static void Uninstall(string serviceName, int sleepTimeInMs, int timeoutInMs)
+        {
+            Log.MethodParams(serviceName, sleepTimeInMs, timeoutInMs);
+            var record = Load(serviceName);
+            if (record.State != ServiceState.Stopped)
+                Stop(serviceName);
+            File.Delete(FileOf(serviceName));
+        }
+
+        public static void Start(string serviceName)
+        {
+            Log.MethodParams(serviceName);
+            var record = Load(serviceName);
+            if (record.StartMode == ServiceStartMode.Disabled)
+                throw new InvalidOperationException($"cannot start service '{serviceName}', the service is disabled");
+            record.State = ServiceState.Running;
+            Save(record);
+        }
+
+        public static void Stop(string serviceName)
+        {
+            Log.MethodParams(serviceName);
+            var record = Load(serviceName);
+            record.State = ServiceState.Stopped;
+            Save(record);
+        }
+
+        /// <summary>
+        /// The account the service runs as.
+        /// </summary>
+        public static string? RunningAs(string serviceName)
+        {
+            Log.MethodParams(serviceName);
+            return Load(serviceName).Account;
+        }
 
         public static ServiceStartMode GetStartMode(string serviceName)
         {
@@ -51,11 +129,17 @@ namespace lw.system.service_process
         private sealed class ServiceRecord
         {
             public string Name { get; set; } = "";
+            public string? Path { get; set; }
+            public string? DisplayName { get; set; }
+            public string? Description { get; set; }
+            public string? Account { get; set; }
             [JsonConverter(typeof(JsonStringEnumConverter))]
             public ServiceStartMode StartMode { get; set; }
+            [JsonConverter(typeof(JsonStringEnumConverter))]
+            public ServiceState State { get; set; }
         }
 
-        private static string FileOf(string serviceName) => Path.Combine(HostStandIn.Folder("services"), $"{serviceName.ToLowerInvariant()}.json");
+        private static string FileOf(string serviceName) => System.IO.Path.Combine(HostStandIn.Folder("services"), $"{serviceName.ToLowerInvariant()}.json");
 
         private static ServiceRecord Load(string serviceName)
         {
