@@ -92,7 +92,7 @@ namespace agent_service {
             }
 
             foreach (var newJob in newJobs) {
-                DeepCopy(newJob);
+                FinishDeserialization(newJob);
             }
 
             return newJobs;
@@ -110,7 +110,7 @@ namespace agent_service {
                 return null;
             }
 
-            FinishDeserialization(job);
+            FinishDeserialization(newJob);
 
             return newJob;
         }

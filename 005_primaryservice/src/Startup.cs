@@ -1,8 +1,5 @@
-using System.Security.Claims;
 using System.Text.Json.Serialization;
-using System.Threading.Tasks;
-using idunno.Authentication.Basic;
-using Microsoft.AspNetCore.Authorization;
+using lw.system.net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -23,30 +20,7 @@ public class Startup
                 options.JsonSerializerOptions.PropertyNamingPolicy = null;
                 options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter());
             });
-        services.AddAuthentication(BasicAuthenticationDefaults.AuthenticationScheme)
-            .AddBasic(options =>
-            {
-                options.Realm = "primary-service";
-                options.Events = new BasicAuthenticationEvents
-                {
-                    OnValidateCredentials = context =>
-                    {
-                        if (context.Username == settings.AuthUsername && context.Password == settings.AuthPassword)
-                        {
-                            context.Principal = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, context.Username) }, context.Scheme.Name));
-                            context.Success();
-                        }
-                        return Task.CompletedTask;
-                    }
-                };
-            });
-        services.AddAuthorization(options =>
-        {
-            if (string.IsNullOrEmpty(settings.AuthUsername) && string.IsNullOrEmpty(settings.AuthPassword))
-            {
-                options.DefaultPolicy = new AuthorizationPolicyBuilder().RequireAssertion(_ => true).Build();
-            }
-        });
+        services.AddBasicAuthentication("primary-service", settings.AuthUsername, settings.AuthPassword);
         if (settings.EnableSwagger == true)
         {
             services.AddSwaggerGen();

@@ -8,6 +8,19 @@ using MsLogLevel = Microsoft.Extensions.Logging.LogLevel;
 
 namespace lw.log.microsoft
 {
+    /// <summary>
+    /// Between lw.log levels and Microsoft.Extensions.Logging levels, which have the same order.
+    /// </summary>
+    public static class LogLevels
+    {
+        public static MsLogLevel? ToMs(LogLevel? level) => level == null ? null : (MsLogLevel)(int)level.Value;
+
+        /// <summary>
+        /// Null for no level or a name that is not a Microsoft.Extensions.Logging level.
+        /// </summary>
+        public static LogLevel? FromMs(string? msLogLevel) => Enum.TryParse<MsLogLevel>(msLogLevel, true, out var level) ? (LogLevel)(int)level : null;
+    }
+
     public static class LoggingBuilderExtensions
     {
         public static ILoggingBuilder AddLog(this ILoggingBuilder builder)

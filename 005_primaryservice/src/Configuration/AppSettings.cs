@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using lw.log.microsoft;
 using lw.system.text.json;
 using MsLogLevel = Microsoft.Extensions.Logging.LogLevel;
 using LogLevel = lw.log.LogLevel;
@@ -109,30 +110,10 @@ public static class RawAppSettingsSerializer
 /// </summary>
 public static class LogLevelTranslator
 {
-    public static MsLogLevel? TranslateToMs(LogLevel? level) => level switch
-    {
-        lw.log.LogLevel.Trace => MsLogLevel.Trace,
-        lw.log.LogLevel.Debug => MsLogLevel.Debug,
-        lw.log.LogLevel.Info => MsLogLevel.Information,
-        lw.log.LogLevel.Warn => MsLogLevel.Warning,
-        lw.log.LogLevel.Error => MsLogLevel.Error,
-        lw.log.LogLevel.Critical => MsLogLevel.Critical,
-        lw.log.LogLevel.None => MsLogLevel.None,
-        _ => null
-    };
+    public static MsLogLevel? TranslateToMs(LogLevel? level) => LogLevels.ToMs(level);
 
     /// <summary>
     /// Null for no level or a name that is not a Microsoft.Extensions.Logging level.
     /// </summary>
-    public static LogLevel? ConvertToLwl(string? msLogLevel) =>
-        Enum.TryParse<MsLogLevel>(msLogLevel, true, out var level) ? level switch
-        {
-            MsLogLevel.Trace => lw.log.LogLevel.Trace,
-            MsLogLevel.Debug => lw.log.LogLevel.Debug,
-            MsLogLevel.Information => lw.log.LogLevel.Info,
-            MsLogLevel.Warning => lw.log.LogLevel.Warn,
-            MsLogLevel.Error => lw.log.LogLevel.Error,
-            MsLogLevel.Critical => lw.log.LogLevel.Critical,
-            _ => lw.log.LogLevel.None
-        } : null;
+    public static LogLevel? ConvertToLwl(string? msLogLevel) => LogLevels.FromMs(msLogLevel);
 }
