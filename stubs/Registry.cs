@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace Microsoft.Win32;
@@ -39,7 +40,7 @@ internal static class Registry
     internal static void Save(Dictionary<string, Dictionary<string, JsonElement>> keys)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(File)!);
-        System.IO.File.WriteAllText(File, JsonSerializer.Serialize(keys, new JsonSerializerOptions { WriteIndented = true }));
+        System.IO.File.WriteAllText(File, JsonSerializer.Serialize(keys, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
     }
 }
 
@@ -82,6 +83,34 @@ internal sealed class RegistryKey : IDisposable
         var keys = Registry.Load();
         if (!keys[Name].Remove(name) && throwOnMissingValue)
             throw new ArgumentException($"no value '{name}' in '{Name}'");
+        Registry.Save(keys);
+    }
+
+    /// <summary>
+    /// Opens the key, creating it and the keys above it where missing.
+    /// </summary>
+    public RegistryKey CreateSubKey(string name)
+    {
+        var keys = Registry.Load();
+        var fullName = $@"{Name}\{name.Trim('\\')}";
+        for (var key = fullName; key.Contains('\\'); key = key[..key.LastIndexOf('\\')])
+            keys.TryAdd(key, new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase));
+        Registry.Save(keys);
+        return new RegistryKey(fullName);
+    }
+
+    /// <summary>
+    /// Removes the key and every key below it.
+    /// </summary>
+    public void DeleteSubKeyTree(string name, bool throwOnMissingSubKey)
+    {
+        var keys = Registry.Load();
+        var fullName = $@"{Name}\{name.Trim('\\')}";
+        var below = keys.Keys.Where(k => k.Equals(fullName, StringComparison.OrdinalIgnoreCase) ||
+                                         k.StartsWith(fullName + "\\", StringComparison.OrdinalIgnoreCase)).ToList();
+        if (below.Count == 0 && throwOnMissingSubKey)
+            throw new ArgumentException($"no key '{fullName}'");
+        below.ForEach(k => keys.Remove(k));
         Registry.Save(keys);
     }
 

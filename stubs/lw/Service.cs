@@ -50,6 +50,11 @@ namespace lw.system.service_process
             ["VSS"] = ServiceStartMode.Manual
         };
 
+        public static bool Exists(string serviceName)
+        {
+            return File.Exists(FileOf(serviceName)) || WindowsServices.ContainsKey(serviceName);
+        }
+
         public static void Install(string serviceName, string executablePath, string displayName, string description, ServiceBootFlag bootFlag,
             string? username, string? password)
         {

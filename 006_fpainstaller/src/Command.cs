@@ -1,0 +1,14 @@
+namespace fpa_installer {
+    enum Command {
+        Help,
+        Eula,
+        Extract,
+        Install,
+        Uninstall
+    }
+
+    enum Subcommand {
+        Agent,
+        Primary
+    }
+}
