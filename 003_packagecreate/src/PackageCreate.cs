@@ -6,6 +6,8 @@ using System.Security.Cryptography;
 using System.Text;
 using garretec.cloud.io;
 using garretec.cloud.io.AmazonS3;
+using garretec.cloud.io.AzureStorage;
+using garretec.cloud.io.GoogleCloudStorage;
 using lw.log;
 using lw.system.io;
 using lw.system.reflection;
@@ -275,6 +277,7 @@ namespace package_create
         public static void GetIo(string path, string username, string password, string customStorageUrl, out IStorageDirectory storageDir, out IStorageFile storageFile)
         {
             Log.MethodParams(path, username, customStorageUrl);
+            object storage;
             if (path.StartsWith("s3://", StringComparison.InvariantCultureIgnoreCase))
             {
                 var configuration = new S3Configuration();
@@ -284,20 +287,28 @@ namespace package_create
                 }
                 // The username IAM takes the SDK's own credentials instead of keys.
                 var credential = username == "IAM" ? new NullS3Credential() : new S3Credential { AccessKey = username, SecretKey = password };
-                var s3Storage = new S3Storage(configuration, credential);
-                storageDir = s3Storage;
-                storageFile = s3Storage;
-                // A missing bucket fails here, before anything is staged.
-                storageDir.Exists(path);
-                return;
+                storage = new S3Storage(configuration, credential);
             }
+            else if (path.StartsWith("az://", StringComparison.InvariantCultureIgnoreCase))
+            {
+                storage = new AzureBlobStorage(username, password, customStorageUrl);
+            }
+            else if (path.StartsWith("gs://", StringComparison.InvariantCultureIgnoreCase))
+            {
+                // The password is the path of the service account's credential file.
+                storage = new GcsStorage(password);
+            }
+            else
+            {
+                storage = new LocalStorage();
+            }
+            storageDir = (IStorageDirectory)storage;
+            storageFile = (IStorageFile)storage;
             if (CPath.IsCloud(path))
             {
-                throw new NotSupportedException($"storage of '{path}' is not supported");
+                // A missing bucket or refused credentials fail here, before anything is staged.
+                storageDir.Exists(path);
             }
-            var storage = new LocalStorage();
-            storageDir = storage;
-            storageFile = storage;
         }
 
         /// <summary>
