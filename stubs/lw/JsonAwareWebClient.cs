@@ -27,12 +27,13 @@ namespace lw.system.net
         public int Timeout { get; set; }
 
         /// <summary>
-        /// With json the body is deserialized into T, else it is returned as text.
+        /// With json the body is deserialized into T, an empty body giving the default; else it is
+        /// returned as text.
         /// </summary>
         public T? Get<T>(string relativeUrl, bool json)
         {
             var body = DownloadString(relativeUrl);
-            return json ? JsonSerializerUtil.DeserializeString<T>(body) : (T)(object)body;
+            return json ? FromJson<T>(body) : (T)(object)body;
         }
 
         /// <summary>
@@ -46,7 +47,7 @@ namespace lw.system.net
 
         public T? Post<T>(string relativeUrl, object? body)
         {
-            return JsonSerializerUtil.DeserializeString<T>(Send(relativeUrl, "POST", body));
+            return FromJson<T>(Send(relativeUrl, "POST", body));
         }
 
         public void Post(string relativeUrl, object? body) => Send(relativeUrl, "POST", body);
@@ -63,6 +64,8 @@ namespace lw.system.net
                 httpRequest.ServerCertificateValidationCallback = (_, _, _, _) => true;
             return request;
         }
+
+        private static T? FromJson<T>(string body) => string.IsNullOrEmpty(body) ? default : JsonSerializerUtil.DeserializeString<T>(body);
 
         private string Send(string relativeUrl, string method, object? body)
         {
