@@ -40,9 +40,18 @@ namespace fpa.tests.agent_service
             var run = Task.Run(() => Run([.. args, "Run", "/Port", $"{port}", "/AgentUsername", "u", "/AgentPassword", "p", "/ReleaseResourceDelayMs", "100"]));
             try
             {
-                for (var i = 0; i < 100 && AgentProgram.MyHost == null; i++)
-                    Thread.Sleep(100);
-                Thread.Sleep(500);
+                for (var i = 0; i < 200; i++)
+                {
+                    try
+                    {
+                        AgentClient.GetVersion($"https://localhost:{port}", "u", "p");
+                        break;
+                    }
+                    catch (Exception)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
                 return test($"https://localhost:{port}");
             }
             finally

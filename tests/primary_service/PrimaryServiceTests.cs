@@ -51,9 +51,18 @@ namespace fpa.tests.primary_service
             }
             try
             {
-                for (var i = 0; i < 100 && Program.MyHost == null; i++)
-                    Thread.Sleep(100);
-                Thread.Sleep(500);
+                for (var i = 0; i < 200; i++)
+                {
+                    try
+                    {
+                        Send(HttpMethod.Get, "api/agent", "a", "b");
+                        break;
+                    }
+                    catch (HttpRequestException)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
                 Assert.Equal(HttpStatusCode.Unauthorized, Send(HttpMethod.Get, "api/agent", "a", "wrong").StatusCode);
                 Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Post, "api/agent", "a", "b", "{\"Url\":\"https://agent:9074\",\"Username\":\"u\",\"Password\":\"p\"}").StatusCode);
                 var agentDb = File.ReadAllText(global::primary_service.Internal.AgentDb.DbFile);
