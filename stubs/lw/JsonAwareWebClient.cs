@@ -22,6 +22,14 @@ namespace lw.system.net
         }
 
         /// <summary>
+        /// With HTTP basic authentication on every request.
+        /// </summary>
+        public JsonAwareWebClient(string address, string? username, string? password) : this(address)
+        {
+            Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{username}:{password}"));
+        }
+
+        /// <summary>
         /// Milliseconds a request may take.
         /// </summary>
         public int Timeout { get; set; }

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Text;
 using fpa_model;
 using lw.log;
 using lw.system.net;
@@ -58,8 +57,7 @@ namespace pu_client
         /// </summary>
         private static T Call<T>(string address, string username, string password, Func<JsonAwareWebClient, T> call)
         {
-            using var client = new JsonAwareWebClient(address);
-            client.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{username}:{password}"));
+            using var client = new JsonAwareWebClient(address, username, password);
             try
             {
                 return call(client);

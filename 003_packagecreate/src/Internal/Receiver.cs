@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Security.Cryptography;
-using System.Text;
 using lw.log;
 using lw.system.net;
 using pu_model;
@@ -31,8 +29,7 @@ namespace package_create.Internal
                 Size = stream.Length,
                 Sha1 = Convert.ToHexString(SHA1.HashData(stream))
             };
-            using var client = new JsonAwareWebClient(puAddress);
-            client.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{puUsername}:{puPassword}"));
+            using var client = new JsonAwareWebClient(puAddress, puUsername, puPassword);
             client.Post("api/callhome", installerInfo);
         }
     }
