@@ -37,7 +37,7 @@ namespace garretec.cloud.io.AzureStorage
 
         bool IStorageDirectory.Exists(string path)
         {
-            var (container, key) = Split(path);
+            var (container, key) = CPath.Split(path);
             return Call(container, () => client.GetBlobContainerClient(container).GetBlobs(new GetBlobsOptions { Prefix = Folder(key) }).Any());
         }
 
@@ -46,13 +46,13 @@ namespace garretec.cloud.io.AzureStorage
         /// </summary>
         public void CreateDirectory(string path)
         {
-            var (container, _) = Split(path);
+            var (container, _) = CPath.Split(path);
             Call(container, () => client.GetBlobContainerClient(container).GetProperties());
         }
 
         public void Delete(string path, bool recursive)
         {
-            var (container, key) = Split(path);
+            var (container, key) = CPath.Split(path);
             var containerClient = client.GetBlobContainerClient(container);
             var blobs = Call(container, () => containerClient.GetBlobs(new GetBlobsOptions { Prefix = Folder(key) }).ToList());
             if (!recursive && blobs.Count > 0)
@@ -67,30 +67,20 @@ namespace garretec.cloud.io.AzureStorage
 
         bool IStorageFile.Exists(string path)
         {
-            var (container, key) = Split(path);
+            var (container, key) = CPath.Split(path);
             return Call(container, () => client.GetBlobContainerClient(container).GetBlobClient(key).Exists().Value);
         }
 
         public void Download(string source, string destination)
         {
-            var (container, key) = Split(source);
+            var (container, key) = CPath.Split(source);
             Call(container, () => client.GetBlobContainerClient(container).GetBlobClient(key).DownloadTo(destination));
         }
 
         public void Upload(string source, string destination)
         {
-            var (container, key) = Split(destination);
+            var (container, key) = CPath.Split(destination);
             Call(container, () => client.GetBlobContainerClient(container).GetBlobClient(key).Upload(source, true));
-        }
-
-        /// <summary>
-        /// az://container/key into the container and the key; as a local path, it may come with
-        /// one slash or with backslashes.
-        /// </summary>
-        private static (string Container, string Key) Split(string path)
-        {
-            var parts = path.Substring("az:".Length).TrimStart('/', '\\').Replace('\\', '/').Split('/', 2);
-            return (parts[0], parts.Length > 1 ? parts[1].TrimEnd('/') : "");
         }
 
         private static string Folder(string key) => key.Length == 0 ? null : key + "/";

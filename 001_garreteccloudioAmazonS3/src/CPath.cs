@@ -24,6 +24,16 @@ namespace garretec.cloud.io
         }
 
         /// <summary>
+        /// A cloud path such as s3://bucket/key into its bucket (or container) and key; as a local
+        /// path it may come with one slash or with backslashes (s3:\bucket\key).
+        /// </summary>
+        public static (string Bucket, string Key) Split(string path)
+        {
+            var parts = path.Substring(path.IndexOf(':') + 1).TrimStart('/', '\\').Replace('\\', '/').Split('/', 2);
+            return (parts[0], parts.Length > 1 ? parts[1].TrimEnd('/') : "");
+        }
+
+        /// <summary>
         /// The part after the last '/' or '\'.
         /// </summary>
         public static string GetFileName(string path)

@@ -32,7 +32,7 @@ namespace garretec.cloud.io.GoogleCloudStorage
 
         bool IStorageDirectory.Exists(string path)
         {
-            var (bucket, key) = Split(path);
+            var (bucket, key) = CPath.Split(path);
             return Call(bucket, () => client.ListObjects(bucket, Folder(key)).Any());
         }
 
@@ -41,13 +41,13 @@ namespace garretec.cloud.io.GoogleCloudStorage
         /// </summary>
         public void CreateDirectory(string path)
         {
-            var (bucket, _) = Split(path);
+            var (bucket, _) = CPath.Split(path);
             Call(bucket, () => client.GetBucket(bucket));
         }
 
         public void Delete(string path, bool recursive)
         {
-            var (bucket, key) = Split(path);
+            var (bucket, key) = CPath.Split(path);
             var objects = Call(bucket, () => client.ListObjects(bucket, Folder(key)).ToList());
             if (!recursive && objects.Count > 0)
             {
@@ -61,7 +61,7 @@ namespace garretec.cloud.io.GoogleCloudStorage
 
         bool IStorageFile.Exists(string path)
         {
-            var (bucket, key) = Split(path);
+            var (bucket, key) = CPath.Split(path);
             try
             {
                 Call(bucket, () => client.GetObject(bucket, key));
@@ -75,26 +75,16 @@ namespace garretec.cloud.io.GoogleCloudStorage
 
         public void Download(string source, string destination)
         {
-            var (bucket, key) = Split(source);
+            var (bucket, key) = CPath.Split(source);
             using var file = File.Create(destination);
             Call(bucket, () => client.DownloadObject(bucket, key, file));
         }
 
         public void Upload(string source, string destination)
         {
-            var (bucket, key) = Split(destination);
+            var (bucket, key) = CPath.Split(destination);
             using var file = File.OpenRead(source);
             Call(bucket, () => client.UploadObject(bucket, key, null, file));
-        }
-
-        /// <summary>
-        /// gs://bucket/key into the bucket and the key; as a local path, it may come with one slash
-        /// or with backslashes.
-        /// </summary>
-        private static (string Bucket, string Key) Split(string path)
-        {
-            var parts = path.Substring("gs:".Length).TrimStart('/', '\\').Replace('\\', '/').Split('/', 2);
-            return (parts[0], parts.Length > 1 ? parts[1].TrimEnd('/') : "");
         }
 
         private static string Folder(string key) => key.Length == 0 ? null : key + "/";

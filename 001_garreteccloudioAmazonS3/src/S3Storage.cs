@@ -35,7 +35,7 @@ namespace garretec.cloud.io.AmazonS3
 
         bool IStorageDirectory.Exists(string path)
         {
-            var (bucket, key) = Split(path);
+            var (bucket, key) = CPath.Split(path);
             return Call(bucket, () => client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = bucket, Prefix = Folder(key), MaxKeys = 1 }).Result.KeyCount > 0);
         }
 
@@ -44,13 +44,13 @@ namespace garretec.cloud.io.AmazonS3
         /// </summary>
         public void CreateDirectory(string path)
         {
-            var (bucket, key) = Split(path);
+            var (bucket, key) = CPath.Split(path);
             Call(bucket, () => client.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = Folder(key), ContentBody = "" }).Result);
         }
 
         public void Delete(string path, bool recursive)
         {
-            var (bucket, key) = Split(path);
+            var (bucket, key) = CPath.Split(path);
             var objects = Call(bucket, () => client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = bucket, Prefix = Folder(key) }).Result.S3Objects) ?? new();
             if (!recursive && objects.Any(o => o.Key != Folder(key)))
             {
@@ -64,7 +64,7 @@ namespace garretec.cloud.io.AmazonS3
 
         bool IStorageFile.Exists(string path)
         {
-            var (bucket, key) = Split(path);
+            var (bucket, key) = CPath.Split(path);
             try
             {
                 Call(bucket, () => client.GetObjectMetadataAsync(bucket, key).Result);
@@ -78,7 +78,7 @@ namespace garretec.cloud.io.AmazonS3
 
         public void Download(string source, string destination)
         {
-            var (bucket, key) = Split(source);
+            var (bucket, key) = CPath.Split(source);
             using var response = Call(bucket, () => client.GetObjectAsync(bucket, key).Result);
             using var file = File.Create(destination);
             response.ResponseStream.CopyTo(file);
@@ -86,18 +86,8 @@ namespace garretec.cloud.io.AmazonS3
 
         public void Upload(string source, string destination)
         {
-            var (bucket, key) = Split(destination);
+            var (bucket, key) = CPath.Split(destination);
             Call(bucket, () => client.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = key, FilePath = source }).Result);
-        }
-
-        /// <summary>
-        /// s3://bucket/key into the bucket and the key; as a local path, it may come with one slash
-        /// or with backslashes (s3:\bucket\key).
-        /// </summary>
-        private static (string Bucket, string Key) Split(string path)
-        {
-            var parts = path.Substring("s3:".Length).TrimStart('/', '\\').Replace('\\', '/').Split('/', 2);
-            return (parts[0], parts.Length > 1 ? parts[1].TrimEnd('/') : "");
         }
 
         private static string Folder(string key) => key.Length == 0 ? "" : key + "/";
