@@ -105,9 +105,7 @@ internal sealed class CimSession : IDisposable
     public static CimSession Create(string? computerName) =>
         computerName == null ? new CimSession() : throw new CimException($"computer '{computerName}' cannot be reached");
 
-    private static string Folder => Path.Combine(Environment.GetEnvironmentVariable("HOST_STANDIN")
-                                                 ?? throw new InvalidOperationException("HOST_STANDIN is not set, source stubs/host.env"),
-                                                 "SystemRestore");
+    private static string Folder => lw.log.HostStandIn.Folder("SystemRestore");
 
     public IEnumerable<CimInstance> QueryInstances(string namespaceName, string queryDialect, string queryExpression)
     {
@@ -186,15 +184,12 @@ internal sealed class CimSession : IDisposable
     }
 
     private static IEnumerable<Point> Points() =>
-        Directory.Exists(Folder)
-            ? Directory.GetFiles(Folder, "*.json").Where(f => f != StateFile).Select(f => Read<Point>(f)!)
-            : Enumerable.Empty<Point>();
+        Directory.GetFiles(Folder, "*.json").Where(f => f != StateFile).Select(f => Read<Point>(f)!);
 
     private static T? Read<T>(string file) => File.Exists(file) ? JsonSerializer.Deserialize<T>(File.ReadAllText(file)) : default;
 
     private static void Write(string file, object value)
     {
-        Directory.CreateDirectory(Folder);
         File.WriteAllText(file, JsonSerializer.Serialize(value, new JsonSerializerOptions { WriteIndented = true }));
     }
 }

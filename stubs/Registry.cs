@@ -20,9 +20,7 @@ internal static class Registry
         @"HKEY_LOCAL_MACHINE\software\policies\microsoft\windows nt\SystemRestore"
     };
 
-    private static string File => Path.Combine(Environment.GetEnvironmentVariable("HOST_STANDIN")
-                                               ?? throw new InvalidOperationException("HOST_STANDIN is not set, source stubs/host.env"),
-                                               "registry.json");
+    private static string File => Path.Combine(lw.log.HostStandIn.Folder(""), "registry.json");
 
     /// <summary>
     /// Every key by its full name, with its values.
@@ -39,7 +37,6 @@ internal static class Registry
 
     internal static void Save(Dictionary<string, Dictionary<string, JsonElement>> keys)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(File)!);
         System.IO.File.WriteAllText(File, JsonSerializer.Serialize(keys, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
     }
 }

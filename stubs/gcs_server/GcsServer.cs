@@ -142,8 +142,7 @@ namespace gcs_server
 
         private static string BucketFolder(string bucket)
         {
-            var host = Environment.GetEnvironmentVariable("HOST_STANDIN") ?? throw new InvalidOperationException("HOST_STANDIN is not set, source stubs/host.env");
-            return Path.Combine(host, "gcs", bucket);
+            return Path.Combine(HostStandIn.Folder("gcs"), bucket);
         }
 
         private static string ObjectFile(string bucket, string name) => Path.Combine(BucketFolder(bucket), Uri.UnescapeDataString(name));

@@ -158,7 +158,7 @@ namespace lw.log
     /// <summary>
     /// The folder, named by HOST_STANDIN, where the stand-ins keep the Windows host's state.
     /// </summary>
-    internal static class HostStandIn
+    public static class HostStandIn
     {
         public static string Folder(string name)
         {

@@ -96,8 +96,7 @@ namespace pu_server
 
         private static string Folder(string kind)
         {
-            var host = Environment.GetEnvironmentVariable("HOST_STANDIN") ?? throw new InvalidOperationException("HOST_STANDIN is not set, source stubs/host.env");
-            return Directory.CreateDirectory(Path.Combine(host, "pu-server", kind)).FullName;
+            return HostStandIn.Folder(Path.Combine("pu-server", kind));
         }
 
         private static void Save(string kind, string name, object value)
