@@ -2,6 +2,7 @@
 #nullable enable
 
 using lw.log;
+using lw.system.reflection;
 using lw.system.security.cryptography;
 using lw.system.text.json;
 using System;
@@ -156,7 +157,8 @@ namespace lw.arg_parser
             Log.Debug($"loading arg file '{file}'");
             var decryptor = getDecryptor(commandLineArguments!);
             fileArguments = Read<T>(file, decryptor);
-            return Args.Apply(Read<T>(file, decryptor) ?? new T(), args)!;
+            // The file's values, with the command line applied over a copy of them.
+            return Args.Apply(fileArguments == null ? new T() : Copier.ShallowClone(fileArguments), args)!;
         }
 
         public static void Save(object arguments, Func<object, string> getArgFile, Func<object, Func<string, string>?> getEncryptor)
