@@ -40,11 +40,17 @@ namespace garretec.cloud.io.AmazonS3
         }
 
         /// <summary>
-        /// Puts the folder's marker object, so an empty folder exists too.
+        /// Puts the folder's marker object, so an empty folder exists too. A bucket's root has no
+        /// marker: the bucket need only exist.
         /// </summary>
         public void CreateDirectory(string path)
         {
             var (bucket, key) = CPath.Split(path);
+            if (key.Length == 0)
+            {
+                Call(bucket, () => client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = bucket, MaxKeys = 1 }).Result);
+                return;
+            }
             Call(bucket, () => client.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = Folder(key), ContentBody = "" }).Result);
         }
 

@@ -215,6 +215,11 @@ namespace package_create
                     storageFile.Upload(stagingVhdFile, finalVhdFile);
                     if (File.Exists(stagingIcoFile)) { storageFile.Upload(stagingIcoFile, finalIcoFile); }
                     if (File.Exists(stagingFA1File)) { storageFile.Upload(stagingFA1File, finalFA1File); }
+                    if (args.Test == true)
+                    {
+                        // The shortcuts' .bmp files are left beside the package to show what was captured.
+                        foreach (var bmpFile in Directory.GetFiles(stagingSubPath1, "*.bmp")) { storageFile.Upload(bmpFile, CPath.Combine(finalSubPath, Path.GetFileName(bmpFile))); }
+                    }
 
                     if (!string.IsNullOrEmpty(args.PackagesXml))
                     {

@@ -382,10 +382,8 @@ namespace package_create
                     }
 
                     Log.Debug($"Uploading from '{stagingSubPath1}' to '{finalSubPath}'");
-                    // The whole destination folder is deleted before upload, so any file there
-                    // that is not re-uploaded below is lost. That includes an old icon, when no
-                    // new icon was staged.
-                    if (storageDir.Exists(finalSubPath)) { storageDir.Delete(finalSubPath, true); }
+                    // The destination folder keeps its other packages: the uploads below
+                    // overwrite this package's own files.
                     storageDir.CreateDirectory(finalSubPath);
                     // The manifest is uploaded before the disk. The icon and the bundle executable
                     // are uploaded only if they were produced in staging.

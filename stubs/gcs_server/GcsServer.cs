@@ -15,6 +15,7 @@ using lw.log;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -30,9 +31,9 @@ namespace gcs_server
     public static class GcsServer
     {
         /// <summary>
-        /// Resumable uploads begun and not yet finished: the upload id to the bucket and object name.
+        /// Resumable uploads begun and not yet finished: the upload id to the bucket, object name and the bytes so far.
         /// </summary>
-        private static readonly ConcurrentDictionary<string, (string Bucket, string Name)> Uploads = new();
+        private static readonly ConcurrentDictionary<string, (string Bucket, string Name, MemoryStream Content)> Uploads = new();
 
         public static void Main(string[] args)
         {
@@ -94,9 +95,10 @@ namespace gcs_server
                     .Select(n => Object(bucket, n)).ToArray();
                 return Results.Json(new JsonObject { ["kind"] = "storage#objects", ["items"] = new JsonArray(items) });
             });
-            app.MapGet("/storage/v1/b/{bucket}/o/{*name}", (string bucket, string name, string? alt) => Get(bucket, name, alt));
-            app.MapDelete("/storage/v1/b/{bucket}/o/{*name}", (string bucket, string name) =>
+            app.MapGet("/storage/v1/b/{bucket}/o/{*name}", (HttpRequest request, string bucket, string? alt) => Get(bucket, ObjectName(request, bucket), alt));
+            app.MapDelete("/storage/v1/b/{bucket}/o/{*name}", (HttpRequest request, string bucket) =>
             {
+                var name = ObjectName(request, bucket);
                 var file = ObjectFile(bucket, name);
                 if (!File.Exists(file)) return NoObject(bucket, name);
                 File.Delete(file);
@@ -107,16 +109,24 @@ namespace gcs_server
                 if (!Directory.Exists(BucketFolder(bucket))) return NoBucket(bucket);
                 var metadata = request.ContentLength > 0 ? await JsonNode.ParseAsync(request.Body) : null;
                 var id = Guid.NewGuid().ToString("N");
-                Uploads[id] = (bucket, name ?? metadata?["name"]?.ToString() ?? "");
+                Uploads[id] = (bucket, name ?? metadata?["name"]?.ToString() ?? "", new MemoryStream());
                 request.HttpContext.Response.Headers.Location = $"{baseUrl}/upload/storage/v1/b/{bucket}/o?uploadType=resumable&upload_id={id}";
                 return Results.Ok();
             });
             app.MapPut("/upload/storage/v1/b/{bucket}/o", async (HttpRequest request, string upload_id) =>
             {
-                if (!Uploads.TryRemove(upload_id, out var upload)) return Results.NotFound();
-                using var content = new MemoryStream();
-                await request.Body.CopyToAsync(content);
-                return Save(upload.Bucket, upload.Name, content.ToArray());
+                if (!Uploads.TryGetValue(upload_id, out var upload)) return Results.NotFound();
+                await request.Body.CopyToAsync(upload.Content);
+                // A chunk "bytes a-b/total" is not the last while the bytes kept fall short of the total
+                // (or it is not known yet, "*"): say what is kept.
+                var total = request.Headers.ContentRange.ToString().Split('/').Last();
+                if (total == "*" || (total.Length > 0 && long.Parse(total) > upload.Content.Length))
+                {
+                    request.HttpContext.Response.Headers.Range = $"bytes=0-{upload.Content.Length - 1}";
+                    return Results.StatusCode(308);
+                }
+                Uploads.TryRemove(upload_id, out _);
+                return Save(upload.Bucket, upload.Name, upload.Content.ToArray());
             });
             app.Start();
             Log.Info($"gcs-server: listening on {baseUrl}");
@@ -145,7 +155,17 @@ namespace gcs_server
             return Path.Combine(HostStandIn.Folder("gcs"), bucket);
         }
 
-        private static string ObjectFile(string bucket, string name) => Path.Combine(BucketFolder(bucket), Uri.UnescapeDataString(name));
+        private static string ObjectFile(string bucket, string name) => Path.Combine(BucketFolder(bucket), name);
+
+        /// <summary>
+        /// The object name of the request's path, decoded once: the route's value keeps the client's %2F.
+        /// </summary>
+        private static string ObjectName(HttpRequest request, string bucket)
+        {
+            var path = request.HttpContext.Features.Get<IHttpRequestFeature>()!.RawTarget.Split('?')[0];
+            var prefix = $"/b/{bucket}/o/";
+            return Uri.UnescapeDataString(path[(path.IndexOf(prefix) + prefix.Length)..]);
+        }
 
         private static JsonObject Bucket(string name) => new() { ["kind"] = "storage#bucket", ["id"] = name, ["name"] = name };
 
@@ -157,7 +177,7 @@ namespace gcs_server
                 ["kind"] = "storage#object",
                 ["id"] = $"{bucket}/{name}",
                 ["bucket"] = bucket,
-                ["name"] = Uri.UnescapeDataString(name),
+                ["name"] = name,
                 ["size"] = new FileInfo(file).Length.ToString(),
                 ["md5Hash"] = Convert.ToBase64String(MD5.HashData(File.ReadAllBytes(file))),
                 ["updated"] = File.GetLastWriteTimeUtc(file).ToString("o")

@@ -67,6 +67,9 @@ namespace fpa.tests.package_create
                 var storage = new S3Storage(new S3Configuration { ServiceUrl = url }, new S3Credential { AccessKey = "k", SecretKey = "s" });
                 string[] s3 = ["/PathUsername", "k", "/PathPassword", "s", "/CustomStorageUrl", url];
                 PackageAndExtend("s3://bucket/apps", s3, storage);
+                http.PutAsync($"{url}/root", null).Result.EnsureSuccessStatusCode();
+                Assert.Equal(0, Run([.. s3, "Package", "/Name", "app", "/Path", "s3://root", "/Installer", "/bin/true", "/NoSystemRestore"]));
+                Assert.True(((IStorageFile)storage).Exists("s3://root/app.vhd"));
                 Assert.NotEqual(0, Run([.. s3, "Package", "/Name", "s3app", "/Path", "s3://missing/apps", "/Installer", "x"]));
             }
             finally

@@ -57,11 +57,11 @@ namespace fpa.tests.package_create
         {
             var packagesXml = Path.Combine(host.Folder, "packages.xml");
             var (code, output) = Run("Package", "/Name", "My App", "/Path", Packages, "/Installer", AppInstaller(), "/InstallerArgs", "0",
-                "/NoSystemRestore", "/PackagesXml", packagesXml);
+                "/NoSystemRestore", "/PackagesXml", packagesXml, "/Test");
 
             Assert.Equal(0, code);
             var vhdFile = Path.Combine(Packages, "My App.vhd");
-            Assert.All(new[] { vhdFile, vhdFile + ".exe", Path.Combine(Packages, "My App.package.ico") }, f => Assert.True(File.Exists(f), f));
+            Assert.All(new[] { vhdFile, vhdFile + ".exe", Path.Combine(Packages, "My App.package.ico"), Path.Combine(Packages, "My App.bmp") }, f => Assert.True(File.Exists(f), f));
             var package = PackageXmlSerializer.Load(Path.Combine(Packages, "My App.package.xml"));
             Assert.Contains("<DisplayName>My App</DisplayName>", output);
             Assert.Equal(new[] { "app.sh 0" }, package.Installers);
@@ -75,11 +75,13 @@ namespace fpa.tests.package_create
             Assert.Empty(Directory.GetFileSystemEntries(host.Profile));
             Assert.Equal("My App", Assert.Single(PackagesXmlSerializer.Load(packagesXml)).DisplayName);
 
-            Assert.Equal(0, Run("Package", "/Path", vhdFile, "/Installer", PluginInstaller(), "/NoSystemRestore").Code);
+            Assert.Equal(0, Run("Package", "/Name", "B", "/Path", Packages, "/Installer", PluginInstaller(), "/NoSystemRestore").Code);
+            Assert.Equal(0, Run("Package", "/Path", vhdFile, "/Name", "My App", "/Installer", PluginInstaller(), "/NoSystemRestore").Code);
+            Assert.True(File.Exists(Path.Combine(Packages, "B.vhd")));
             package = PackageXmlSerializer.Load(Path.Combine(Packages, "My App.package.xml"));
             Assert.Equal(2, package.History!.Count);
             Assert.Equal(2, package.Installers!.Count);
-            Assert.Contains(DiskFiles(vhdFile), f => f.EndsWith("Files/Plugin/plugin.txt"));
+            Assert.Contains("My App/Files/Plugin/plugin.txt", DiskFiles(vhdFile));
             Assert.Contains("My App/Files/Programs/My App/app.sh", DiskFiles(vhdFile));
             Assert.Empty(Directory.GetFileSystemEntries(host.Profile));
         }

@@ -1,11 +1,15 @@
+// Replacement of the maker's lw.system.io.NetworkConnection: Windows' connection to a network share with
+// its credentials, which this host lacks; it reaches every path it can see without them, so only the
+// connection it is given is logged.
+#nullable enable
+
 using System;
 using lw.log;
 
-namespace package_create.Internal
+namespace lw.system.io
 {
     /// <summary>
-    /// The credentials for a network path, held while the connection is in use. This host reaches
-    /// every path it can see without them, so only their use is logged.
+    /// The credentials for a network path, held while the connection is in use.
     /// </summary>
     public class NetworkConnection : IDisposable
     {
