@@ -321,6 +321,7 @@ namespace package_create
         /// </summary>
         public static void ValidateFile(IStorageDirectory storageDir, IStorageFile storageFile, string name, string path)
         {
+            Log.MethodParams(name, path);
             Validate.IsNotNullOrEmpty(path, name);
             if (!storageFile.Exists(path))
             {

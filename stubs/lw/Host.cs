@@ -94,7 +94,9 @@ namespace lw.system.directory_services
             var user = users.FirstOrDefault(u => u.Name.Equals(username, StringComparison.OrdinalIgnoreCase));
             if (user == null)
             {
-                user = new LocalUser { Name = username, Sid = $"S-1-5-21-1000-1000-1000-{1001 + users.Count}", HasProfile = true };
+                // One past the highest SID in use, so that no removed user's SID comes back while another holds it.
+                var rid = users.Select(u => int.Parse(u.Sid.Split('-').Last())).DefaultIfEmpty(1000).Max() + 1;
+                user = new LocalUser { Name = username, Sid = $"S-1-5-21-1000-1000-1000-{rid}", HasProfile = true };
                 users.Add(user);
             }
             user.Description = description;

@@ -20,8 +20,8 @@ namespace lw.system.installer
         public static void RunAsync(string appName, string path, int delayMs)
         {
             Log.MethodParams(appName, path, delayMs);
-            var script = $"while kill -0 {Environment.ProcessId} 2>/dev/null; do sleep 0.2; done; sleep {delayMs / 1000.0:0.###}; rm -rf '{path}'";
-            Process.Start(new ProcessStartInfo("sh") { ArgumentList = { "-c", script }, UseShellExecute = false });
+            var script = $"while kill -0 {Environment.ProcessId} 2>/dev/null; do sleep 0.2; done; sleep {delayMs / 1000.0:0.###}; rm -rf \"$1\"";
+            Process.Start(new ProcessStartInfo("sh") { ArgumentList = { "-c", script, "sh", path }, UseShellExecute = false });
         }
     }
 

@@ -97,6 +97,7 @@ namespace package_create.Internal
         /// </summary>
         public static string GetRemoteMsiInstallerFromArgs(string installer, string installerArgs)
         {
+            Log.MethodParams(installer, installerArgs);
             if (string.IsNullOrEmpty(installer) || string.IsNullOrEmpty(installerArgs) ||
                 !Path.GetFileNameWithoutExtension(installer.Replace('\\', '/')).Equals("msiexec", StringComparison.InvariantCultureIgnoreCase))
             {

@@ -1,5 +1,3 @@
-#nullable enable
-
 using lw.arg_parser;
 using lw.log;
 using lw.system.security.cryptography;

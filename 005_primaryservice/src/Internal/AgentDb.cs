@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using lw.log;
 using lw.system.reflection;
 using lw.system.text.json;
 
@@ -29,6 +30,7 @@ internal static class AgentDb
 
     public static List<Agent> List()
     {
+        Log.MethodParams();
         lock (Sync)
         {
             return File.Exists(DbFile) ? JsonSerializerUtil.DeserializeString<List<Agent>>(File.ReadAllText(DbFile)) ?? new() : new();
@@ -40,6 +42,7 @@ internal static class AgentDb
     /// </summary>
     public static void Add(Agent agent)
     {
+        Log.MethodParams(agent.Url, agent.Username);
         lock (Sync)
         {
             var agents = List().Where(a => !string.Equals(a.Url, agent.Url, StringComparison.OrdinalIgnoreCase)).Append(agent).ToList();
@@ -52,6 +55,7 @@ internal static class AgentDb
     /// </summary>
     public static bool Delete(string url)
     {
+        Log.MethodParams(url);
         lock (Sync)
         {
             var agents = List();

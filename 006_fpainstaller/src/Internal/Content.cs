@@ -77,7 +77,9 @@ namespace fpa_installer.Internal {
             using (var stream = File.Create(file)) {
                 resource.CopyTo(stream);
             }
-            File.SetUnixFileMode(file, File.GetUnixFileMode(file) | UnixFileMode.UserExecute);
+            if (!OperatingSystem.IsWindows()) {
+                File.SetUnixFileMode(file, File.GetUnixFileMode(file) | UnixFileMode.UserExecute);
+            }
         }
 
         /// <summary>
