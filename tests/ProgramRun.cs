@@ -1,10 +1,13 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 namespace fpa.tests
 {
     /// <summary>
-    /// Runs a program's Main and captures what it writes to stdout.
+    /// Runs a program's Main and captures what it writes to stdout; finds a free loopback port for
+    /// the servers the tests start.
     /// </summary>
     internal static class ProgramRun
     {
@@ -21,6 +24,15 @@ namespace fpa.tests
             {
                 Console.SetOut(console);
             }
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
     }
 }

@@ -31,12 +31,14 @@ namespace fpa.tests.agent_service
 
         private static int Run(params string[] args) => ProgramRun.Capture(() => AgentProgram.Main(args)).Code;
 
+        private static (int Code, string Output) RunClient(params string[] args) => ProgramRun.Capture(() => global::agent_client.Program.Main(args));
+
         /// <summary>
         /// Runs the agent on a free port while the test runs, and returns its address.
         /// </summary>
         private static T WithAgent<T>(Func<string, T> test, params string[] args)
         {
-            var port = pu_client.PuClientTests.FreePort();
+            var port = ProgramRun.FreePort();
             var run = Task.Run(() => Run([.. args, "Run", "/Port", $"{port}", "/AgentUsername", "u", "/AgentPassword", "p", "/ReleaseResourceDelayMs", "100"]));
             try
             {
@@ -96,6 +98,15 @@ namespace fpa.tests.agent_service
             Assert.Single(AgentClient.ListJob(address, "u", "p"));
             AgentClient.ClearJob(address, "u", "p");
             Assert.Empty(AgentClient.ListJob(address, "u", "p"));
+
+            string[] agent = ["/AgentAddress", address, "/AgentUsername", "u", "/AgentPassword", "p"];
+            var (code, output) = RunClient(["Create", "Package", .. agent, "/Name", "cli"]);
+            Assert.Equal(0, code);
+            var created = JsonDocument.Parse(output).RootElement.GetProperty("Id").GetString()!;
+            WaitForJob(created, address);
+            (code, output) = RunClient(["Get", "Job", "/Id", created, .. agent]);
+            Assert.Equal(0, code);
+            Assert.Contains("mock package create 'cli'", output);
             return 0;
         }, "/Mock");
 
@@ -123,14 +134,28 @@ namespace fpa.tests.agent_service
         });
 
         [Fact]
-        public void InstallAndUninstall()
+        public void HelpUpdateResetInstallStartStopAndUninstall()
         {
+            var (help, usage) = ProgramRun.Capture(() => AgentProgram.Main(["Help"]));
+            Assert.Equal(0, help);
+            Assert.Contains("Usage    : agent-service", usage);
+            Assert.Equal(0, Run("Update", "/Port", "9274", "/AgentUsername", "v"));
+            var stored = global::agent_service.Configuration.RawAppSettingsSerializer.Load(settingsFile, false);
+            Assert.Equal((9274, "v"), (stored.Port, stored.AuthUsername));
+            Assert.Equal(0, Run("Reset"));
+            stored = global::agent_service.Configuration.RawAppSettingsSerializer.Load(settingsFile, false);
+            Assert.Equal((9074, null), (stored.Port, stored.AuthUsername));
+
             Assert.NotEqual(0, Run("Install", "/Port", "9174", "/SkipOptimizations", "/SkipRuntimes"));
             Assert.Equal(0, Run("Install", "/AgentUsername", "u", "/AgentPassword", "p", "/Port", "9174"));
             var service = JsonDocument.Parse(File.ReadAllText(Path.Combine(host.Folder, "services", "lw-agent-service.json"))).RootElement;
             Assert.Equal("fpa_services", service.GetProperty("Account").GetString());
             Assert.Contains("9174", File.ReadAllText(Path.Combine(host.Folder, "firewall.json")));
             Assert.Contains("RuntimeInstaller.exe", File.ReadAllText(Path.Combine(host.Folder, "outside-tools.log")));
+            Assert.Equal(0, Run("Start"));
+            Assert.Contains("Running", File.ReadAllText(Path.Combine(host.Folder, "services", "lw-agent-service.json")));
+            Assert.Equal(0, Run("Stop"));
+            Assert.Contains("Stopped", File.ReadAllText(Path.Combine(host.Folder, "services", "lw-agent-service.json")));
 
             Assert.Equal(0, Run("Uninstall"));
             Assert.False(File.Exists(Path.Combine(host.Folder, "services", "lw-agent-service.json")));

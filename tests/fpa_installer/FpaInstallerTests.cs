@@ -21,8 +21,11 @@ namespace fpa.tests.fpa_installer
         private string Registry => File.ReadAllText(Folder("registry.json"));
 
         [Fact]
-        public void EulaAndExtract()
+        public void HelpEulaAndExtract()
         {
+            var (help, usage) = ProgramRun.Capture(() => global::fpa_installer.Program.Main(["Help"]));
+            Assert.Equal(0, help);
+            Assert.Contains("Usage    : fpa-installer", usage);
             Assert.Equal(0, Run("Eula", "/Path", Folder("eula")));
             Assert.StartsWith(@"{\rtf1", File.ReadAllText(Path.Combine(Folder("eula"), "EULA.rtf")));
             Assert.Equal(0, Run("Extract", "/Path", Folder("extract")));

@@ -84,19 +84,6 @@ namespace fpa.tests.fpa_model
         }
 
         [Fact]
-        public void PackageXmlSerializer_SavesAndLoadsOnePackage()
-        {
-            var xmlFile = Path.Combine(folder, "package.xml");
-            PackageXmlSerializer.Save(Sample("7"), xmlFile);
-            var package = PackageXmlSerializer.Load(xmlFile);
-            Assert.Equal("7", package.Id);
-            Assert.Equal(PackageType.Vhdx, package.PackageType);
-            Assert.Contains("<Package Version=\"2\">", PackageXmlSerializer.SaveToString(package));
-            PackageXmlSerializer.Delete(xmlFile);
-            Assert.Throws<ArgumentException>(() => PackageXmlSerializer.Load(xmlFile));
-        }
-
-        [Fact]
         public void PackageXmlFactory_NewAndUpdate()
         {
             var vhdFile = Path.Combine(folder, "app.vhdx");

@@ -58,7 +58,7 @@ namespace fpa.tests.package_create
         [Fact]
         public void Package_UploadsToAndExtendsFromS3()
         {
-            var url = $"http://127.0.0.1:{pu_client.PuClientTests.FreePort()}";
+            var url = $"http://127.0.0.1:{ProgramRun.FreePort()}";
             using var http = new HttpClient();
             using var moto = StartServer("moto_server", $"-H 127.0.0.1 -p {new Uri(url).Port}", url, http);
             try
@@ -83,7 +83,7 @@ namespace fpa.tests.package_create
         {
             const string account = "devstoreaccount1";
             const string key = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
-            var url = $"http://127.0.0.1:{pu_client.PuClientTests.FreePort()}";
+            var url = $"http://127.0.0.1:{ProgramRun.FreePort()}";
             using var http = new HttpClient();
             using var azurite = StartServer("azurite-blob", $"--blobHost 127.0.0.1 --blobPort {new Uri(url).Port} --location {host.Folder}/azurite --skipApiVersionCheck", url, http);
             try
@@ -102,7 +102,7 @@ namespace fpa.tests.package_create
         [Fact]
         public void Package_UploadsToAndExtendsFromGoogleCloudStorage()
         {
-            var port = pu_client.PuClientTests.FreePort();
+            var port = ProgramRun.FreePort();
             using var server = global::gcs_server.GcsServer.Start("127.0.0.1", port);
             Environment.SetEnvironmentVariable("STORAGE_EMULATOR_HOST", $"http://127.0.0.1:{port}");
             try
@@ -135,13 +135,18 @@ namespace fpa.tests.package_create
         [Fact]
         public void Test_PackagesTheSampleInstallerIntoThePuServer()
         {
-            var port = pu_client.PuClientTests.FreePort();
+            var port = ProgramRun.FreePort();
             using var server = global::pu_server.PuServer.Start("127.0.0.1", port, "test", "correct");
 
             Assert.Equal(0, Run("Test", "/PuAddress", $"http://127.0.0.1:{port}"));
             Assert.Single(Directory.GetFiles(Path.Combine(host.Folder, "pu-server", "packages")));
             Assert.Single(Directory.GetFiles(Path.Combine(host.Folder, "pu-server", "callhome")));
             Assert.Empty(Directory.GetFileSystemEntries(host.Profile));
+
+            var packages = Path.Combine(host.Folder, "packages");
+            Assert.NotEqual(0, Run("Package", "/Name", "app", "/Path", packages, "/Installer", "/bin/true", "/NoSystemRestore",
+                "/PuAddress", $"http://127.0.0.1:{port}", "/PuUsername", "test", "/PuPassword", "wrong"));
+            Assert.False(File.Exists(Path.Combine(packages, "app.vhd")));
         }
     }
 }

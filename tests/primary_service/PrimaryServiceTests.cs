@@ -35,7 +35,7 @@ namespace fpa.tests.primary_service
         [Fact]
         public void Run_AnswersAuthenticatedRequestsAndKeepsTheAgents()
         {
-            var port = pu_client.PuClientTests.FreePort();
+            var port = ProgramRun.FreePort();
             var run = Task.Run(() => Run("Run", "/PrimaryUsername", "a", "/PrimaryPassword", "b", "/Port", $"{port}"));
             using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
             {
@@ -81,8 +81,11 @@ namespace fpa.tests.primary_service
         }
 
         [Fact]
-        public void InstallUpdateResetAndUninstall()
+        public void HelpInstallStartStopUpdateResetAndUninstall()
         {
+            var (help, usage) = ProgramRun.Capture(() => Program.Main(["Help"]));
+            Assert.Equal(0, help);
+            Assert.Contains("Usage    : primary-service", usage);
             Assert.NotEqual(0, Run("Install", "/ServiceUsername", "svc"));
             Assert.False(File.Exists(Path.Combine(host.Folder, "services", "lw-primary-service.json")));
 
@@ -98,6 +101,8 @@ namespace fpa.tests.primary_service
 
             Assert.Equal(0, Run("Start"));
             Assert.Contains("Running", HostFile("services/lw-primary-service.json"));
+            Assert.Equal(0, Run("Stop"));
+            Assert.Contains("Stopped", HostFile("services/lw-primary-service.json"));
             Assert.Equal(0, Run("Update", "/Port", "9176", "/EnableSwagger", "true", "/ServiceLogLevel", "Warn"));
             stored = RawAppSettingsSerializer.Load()!;
             Assert.Equal((9176, true, "Warning"), (stored.Port, stored.EnableSwagger, stored.Logging!.LogLevel!.Default));
