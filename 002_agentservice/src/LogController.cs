@@ -10,18 +10,20 @@ namespace agent_service {
     public class LogController : ControllerBase
     {
         /// <summary>
-        /// Static and unlocked; each job id keeps only its latest log, in memory, until the process
-        /// restarts.
+        /// Static and locked, as jobs add logs while requests read them; each job id keeps only its
+        /// latest log, in memory, until the process restarts.
         /// </summary>
         private static readonly Dictionary<string, string> Data = new Dictionary<string, string>();
 
         public static void Add(string id, string log)
         {
-            if (Data.ContainsKey(id)) {
-                Data.Remove(id);
-            }
+            lock (Data) {
+                if (Data.ContainsKey(id)) {
+                    Data.Remove(id);
+                }
 
-            Data.Add(id, log);
+                Data.Add(id, log);
+            }
         }
 
         [HttpGet("{id}")]
@@ -30,11 +32,13 @@ namespace agent_service {
             Log.MethodParams(id);
 
             // An unknown id returns null rather than an error.
-            if (!Data.ContainsKey(id)) {
-                return null;
-            }
+            lock (Data) {
+                if (!Data.ContainsKey(id)) {
+                    return null;
+                }
 
-            return Data[id];
+                return Data[id];
+            }
         }
     }
 }
