@@ -93,7 +93,7 @@ namespace fpa_model
 
 			if (File.Exists(xmlFile))
 			{
-				File.Move(xmlFile, $"{xmlFile}.old");
+				File.Move(xmlFile, $"{xmlFile}.old", true);
 			}
 
 			// GetDirectoryName gives null for a root path, so the null is replaced with an empty
@@ -104,8 +104,8 @@ namespace fpa_model
 				xmlDir = "";
 			}
 
-			// An empty xmlDir from a bare file name makes CreateDirectory throw ArgumentException.
-			if (!Directory.Exists(xmlDir))
+			// An empty xmlDir from a bare file name is the current directory, which exists.
+			if (xmlDir != "" && !Directory.Exists(xmlDir))
 			{
 				Directory.CreateDirectory(xmlDir);
 			}

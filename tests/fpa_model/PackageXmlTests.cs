@@ -66,11 +66,26 @@ namespace fpa.tests.fpa_model
             Assert.Equal(2, PackagesXmlSerializer.LoadFromString(text)!.Count);
             Assert.Null(PackagesXmlSerializer.LoadFromString(""));
 
+            File.WriteAllText(xmlFile + ".old", "left by a failed save");
             PackagesXmlSerializer.Save(packages.GetRange(0, 1), xmlFile);
             Assert.Single(PackagesXmlSerializer.Load(xmlFile));
+            Assert.False(File.Exists(xmlFile + ".old"));
             PackagesXmlSerializer.Delete(xmlFile);
             Assert.Throws<ArgumentException>(() => PackagesXmlSerializer.Load(xmlFile));
             Assert.Throws<ArgumentException>(() => PackagesXmlSerializer.Delete(xmlFile));
+
+            // A bare file name is saved in the current directory.
+            var cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                PackagesXmlSerializer.Add(Sample("3"), "packages.xml");
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+            }
+            Assert.Single(PackagesXmlSerializer.Load(Path.Combine(folder, "packages.xml")));
         }
 
         [Fact]
