@@ -446,6 +446,8 @@ namespace package_create
             catch (Exception e)
             {
                 Log.Warn($"error gathering pre play blocks {e.GetType().Name} {e.Message}");
+                try { global::vhd_df.Vhd.Unmount(stagingShadowVhdFile, mountPath); } catch { }
+                try { CsWebClient.DeleteDiskShadow(stagingShadowVhdFile); } catch { }
                 return null;
             }
         }
@@ -462,6 +464,7 @@ namespace package_create
                 CsWebClient.EndCapture,
                 CsWinClient.ClearDifferentialPaths,
                 () => CsWinClient.Reverse(mountPath),
+                CsWinClient.Stop,
                 () => global::vhd_df.Vhd.Unmount(vhdFile, mountPath),
                 () => { if (Directory.Exists(stagingSubPath)) { Directory.Delete(stagingSubPath, true); } },
                 () => { if (Directory.Exists(installerTempPath)) { Directory.Delete(installerTempPath, true); } },

@@ -33,6 +33,12 @@ namespace package_create
             Validate.IsNotNullOrEmpty(args.Path, "Path");
             Validate.IsNotNullOrEmpty(args.Installer, "Installer");
 
+            // Only options the caller gave are warned of, before the defaults fill them.
+            if (args.Type != null) { Log.Warn($"{nameof(args.Type)} is not supported for this operation, will be ignored"); }
+            if (args.SizeGb != null) { Log.Warn($"{nameof(args.SizeGb)} is not supported for this operation, will be ignored"); }
+            if (args.Fixed != null) { Log.Warn($"{nameof(args.Fixed)} is not supported for this operation, will be ignored"); }
+            if (args.Test != null) { Log.Warn($"{nameof(args.Test)} is not supported for this operation, will be ignored"); }
+
             // defaults
             args.Type = args.Type ?? PackageType.VHDx;
             args.SizeGb = args.SizeGb ?? 20;
@@ -109,11 +115,6 @@ namespace package_create
                 {
                     throw new Exception($"package path must be to a {PackageType.VHD} or {PackageType.VHDx}, was {args.Path}");
                 }
-
-                if (args.Type != null) { Log.Warn($"{nameof(args.Type)} is not supported for this operation, will be ignored"); }
-                if (args.SizeGb != null) { Log.Warn($"{nameof(args.SizeGb)} is not supported for this operation, will be ignored"); }
-                if (args.Fixed != null) { Log.Warn($"{nameof(args.Fixed)} is not supported for this operation, will be ignored"); }
-                if (args.Test != null) { Log.Warn($"{nameof(args.Test)} is not supported for this operation, will be ignored"); }
 
                 // validate
                 Validate.FileExists(args.Path, nameof(args.Path));
@@ -358,6 +359,8 @@ namespace package_create
                     catch (Exception e)
                     {
                         Log.Warn($"error gathering pre play blocks {e.GetType().Name} {e.Message}");
+                        TryEat(() => global::vhd_df.Vhd.Unmount(stagingShadowVhdFile, mountPath));
+                        TryEat(() => CsWebClient.DeleteDiskShadow(stagingShadowVhdFile));
                     }
 
                     CsWinClient.Stop();
@@ -480,6 +483,8 @@ namespace package_create
             Log.MethodParams(stagingSubPath, installerTempPath, vhdFile, xmlFile, icoFile, finalSubPath, mountPath);
             TryEat(CsWebClient.EndCapture);
             TryEat(() => CsWinClient.ClearDifferentialPaths());
+            TryEat(() => CsWinClient.Reverse(mountPath));
+            TryEat(CsWinClient.Stop);
             TryEat(() => Ico.Delete(icoFile));
             TryEat(() => PackageXmlSerializer.Delete(xmlFile));
             TryEat(() => global::vhd_df.Vhd.Unmount(vhdFile, mountPath));
