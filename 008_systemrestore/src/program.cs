@@ -29,9 +29,9 @@ namespace system_restore
         {
             commandArgs = Args.Parse<CommandArgs>(args, true);
 
-            // Help is the only command that skips the administrator check, so usage can be shown
-            // to any user. Every other command writes to the registry, services or restore points.
-            if (commandArgs.Command != Command.Help && !lw.system.security.principal.Identity.IsAdministrator())
+            // Help, by command or by flag, skips the administrator check, so usage can be shown to
+            // any user. Every other command writes to the registry, services or restore points.
+            if (commandArgs.Command != Command.Help && commandArgs.Help != true && !lw.system.security.principal.Identity.IsAdministrator())
             {
                 Log.Error("this program must be run with administrator privileges");
                 throw new Exception("this program must be run with administrator privileges");
