@@ -88,9 +88,9 @@ namespace agent_service {
             try {
                 Update(port, enableSwagger: false, serviceLogLevel, serviceLogPath, authUsername, authPassword, releaseResourceDelayMs, certificateFile, certificatePassword);
 
-                // 9074 is the fallback port here, in Uninstall and in the agent URL, so all of
-                // them must stay equal or the firewall rule and registered URL drift apart.
-                Firewall.OpenPort(FirewallRuleName, port ?? 9074, true);
+                // Program.DefaultPort is the fallback port here, in Uninstall and in the agent URL,
+                // so the firewall rule and the registered URL agree.
+                Firewall.OpenPort(FirewallRuleName, port ?? Program.DefaultPort, true);
 
                 // With no username given, the default account is used and any existing copy of it
                 // is deleted first, so its password can be set fresh.
@@ -150,7 +150,7 @@ namespace agent_service {
                             throw new Exception($"cannot add agent to primary, unable to determine agentAddress");
                         }
 
-                        var agentUrl = $"https://{agentAddress}:{port ?? 9074}";
+                        var agentUrl = $"https://{agentAddress}:{port ?? Program.DefaultPort}";
 
                         PrimaryClient.AddAgent(
                             primaryAddress,
@@ -245,7 +245,7 @@ namespace agent_service {
                 DeleteUserAndProfile(serviceUsername);
             }
 
-            Firewall.ClosePort(FirewallRuleName, port ?? 9074);
+            Firewall.ClosePort(FirewallRuleName, port ?? Program.DefaultPort);
 
             if (primaryAddress != null) {
                 try {
@@ -257,7 +257,7 @@ namespace agent_service {
                         throw new Exception($"cannot remove agent from primary, unable to determine agentAddress");
                     }
 
-                    var agentUrl = $"https://{agentAddress}:{port ?? 9074}";
+                    var agentUrl = $"https://{agentAddress}:{port ?? Program.DefaultPort}";
 
                     PrimaryClient.DeleteAgent(
                         primaryAddress,

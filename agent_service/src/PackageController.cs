@@ -82,8 +82,8 @@ namespace agent_service {
                     return new object();
                 },
                 ReleaseResource = _ => {
-                    // A pause is held before the agent is marked free, 15000 ms unless configured.
-                    var releaseResourceDelayMs = Program.AppSettings?.ReleaseResourceDelayMs ?? 15_000; // default to 15 s if not configured
+                    // A pause is held before the agent is marked free.
+                    var releaseResourceDelayMs = Program.AppSettings?.ReleaseResourceDelayMs ?? Program.DefaultReleaseResourceDelayMs;
                     Log.Debug($"agent_service.PackageController.Post.ReleaseResource sleeping before releasing resource for '{releaseResourceDelayMs}'ms");
                     Thread.Sleep(releaseResourceDelayMs);
 

@@ -30,8 +30,8 @@ namespace package_create
         /// <summary>
         /// Creates a new package in the folder args.Path: a new disk, the installers run under
         /// capture, then the disk, its xml, icon and bundle are uploaded there. Returns the last
-        /// installer's exit code, the actual exit code on an unexpected one, and -202983453 on an
-        /// installer timeout.
+        /// installer's exit code, the actual exit code on an unexpected one, and
+        /// Program.TimeoutErrorCode on an installer timeout.
         /// </summary>
         public static int Create(PackageCreateArgs args, out PackageXml packageXml)
         {
@@ -261,7 +261,7 @@ namespace package_create
 
                     if (e is InstallerTimeoutException)
                     {
-                        return -202983453;
+                        return Program.TimeoutErrorCode;
                     }
                     if (e is InstallerExitCodeException exitEx)
                     {

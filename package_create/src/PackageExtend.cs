@@ -41,10 +41,10 @@ namespace package_create
 
             // defaults
             args.Type = args.Type ?? PackageType.VHDx;
-            args.SizeGb = args.SizeGb ?? 20;
-            args.WaitAfterInstallerExitsMs = args.WaitAfterInstallerExitsMs ?? 0;
+            args.SizeGb = args.SizeGb ?? PackageCreateArgs.DefaultSizeGb;
+            args.WaitAfterInstallerExitsMs = args.WaitAfterInstallerExitsMs ?? PackageCreateArgs.DefaultWaitAfterInstallerExitsMs;
             args.InstallerTimeoutMs = args.InstallerTimeoutMs ?? PackageCreateArgs.DefaultInstallerTimeoutMs;
-            args.InstallerExitCode = args.InstallerExitCode ?? 0;
+            args.InstallerExitCode = args.InstallerExitCode ?? PackageCreateArgs.DefaultInstallerExitCode;
             args.Fixed = args.Fixed ?? false;
             args.Test = args.Test ?? false;
             args.NoHCCapture = args.NoHCCapture ?? false;
@@ -445,7 +445,7 @@ namespace package_create
                     // else.
                     if (e is InstallerTimeoutException)
                     {
-                        return -202983453;
+                        return Program.TimeoutErrorCode;
                     }
                     else if (e is InstallerExitCodeException exitEx)
                     {

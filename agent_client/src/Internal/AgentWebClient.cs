@@ -71,7 +71,7 @@ namespace agent_client.Internal
             try
             {
                 Log.MethodParams(id);
-                Delete($"api/job/{id}");
+                Delete($"{JobRelativeUrl}/{id}");
             }
             catch (Exception exception)
             {
@@ -83,7 +83,7 @@ namespace agent_client.Internal
             try
             {
                 Log.MethodParams();
-                Delete($"api/job/clear");
+                Delete($"{JobRelativeUrl}/clear");
             }
             catch (Exception exception)
             {
@@ -118,7 +118,7 @@ namespace agent_client.Internal
             try
             {
                 Log.MethodParams(id);
-                var result = Get<Job?>($"api/job/{id}", true);
+                var result = Get<Job?>($"{JobRelativeUrl}/{id}", true);
                 FinishDeserialization(result);
                 Log.Debug($"   Result : {result?.Id}");
                 return result;
@@ -188,7 +188,7 @@ namespace agent_client.Internal
             {
                 Log.MethodParams(id);
                 // The id goes into the path as given, so an empty id asks for "api/log/".
-                return Get<string?>($"api/log/{id}", false);
+                return Get<string?>($"{LogRelativeUrl}/{id}", false);
             }
             catch (Exception exception)
             {
