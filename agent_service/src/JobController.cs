@@ -120,9 +120,7 @@ namespace agent_service {
         /// failed.
         /// </summary>
         private static T Clone<T>(object obj) where T : class, new() {
-            var serializedClone = JsonSerializerUtil.SerializeToString(obj);
-
-            return JsonSerializerUtil.DeserializeString<T>(serializedClone);
+            return JsonSerializerUtil.DeserializeString<T>(JsonSerializerUtil.SerializeToString(obj));
         }
 
         private static void FinishDeserialization(Job job) {
@@ -132,10 +130,9 @@ namespace agent_service {
 
             // If InputData won't parse as PackageCreateArgs it is left as is and only a warning is
             // logged. Inner jobs are handled the same way.
-            if (job.InputData is JsonElement) {
-                var jEle = (JsonElement)job.InputData;
+            if (job.InputData is JsonElement element) {
                 try {
-                    job.InputData = JsonSerializerUtil.DeserializeString(jEle.ToString(), typeof(PackageCreateArgs));
+                    job.InputData = JsonSerializerUtil.DeserializeString(element.ToString(), typeof(PackageCreateArgs));
                 }
                 catch (Exception ex) {
                     Log.Warn($"Controller.{nameof(FinishDeserialization)} exception {ex.GetType().Name} {ex.Message}");

@@ -48,8 +48,7 @@ namespace agent_service {
 
                     var outputStringBuilder = new StringBuilder();
                     try {
-                        var outputData = stdout.ToString();
-                        job.OutputData = outputData;
+                        job.OutputData = stdout.ToString();
                     }
                     catch {
                         Log.Warn($"PackageController.Post.Action unable to load packagexml");

@@ -21,8 +21,7 @@ namespace fpa_installer {
 
             // The shared host decides help mode, log level and log path from CommandArgs, then
             // runs the function Parse returns.
-            var result = lw.system.console_app.Program.Main<CommandArgs, Program>(args, (arguments) => arguments.Command == Command.Help || arguments.Help==true, (arguments) => arguments.LogLevel, (arguments) => arguments.LogPath, Parse);
-            return result;
+            return lw.system.console_app.Program.Main<CommandArgs, Program>(args, (arguments) => arguments.Command == Command.Help || arguments.Help==true, (arguments) => arguments.LogLevel, (arguments) => arguments.LogPath, Parse);
         }
 
         /// <summary>

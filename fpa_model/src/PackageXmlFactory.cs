@@ -87,7 +87,7 @@ namespace fpa_model
 			DateTime now = DateTime.Now.ToUniversalTime();
 			// FilePath and FileName point to the staging file, not to finalVhdFile, which only
 			// decides the package type. Id is left null for the caller to assign.
-			var package = new PackageXml()
+			return new PackageXml()
 			{
 				Uuid = Guid.NewGuid(),
 				DisplayName = name,
@@ -116,8 +116,6 @@ namespace fpa_model
 				VersionRevision = versionRevision,
 				PrePlayBlocks = prePlayBlocks
 			};
-
-			return package;
 		}
 
 		/// <summary>

@@ -360,8 +360,8 @@ public class Program
                     // The settings file is named after the assembly, e.g.
                     // primary-service.appsettings.json; it is optional, so the host still starts
                     // without it.
-                    var appSettings = $"{typeof(Program).Assembly.GetName().Name!}.appsettings.json";
-                    builder.AddJsonFile(appSettings, optional: true, reloadOnChange: true);
+                    var appSettingsFile = $"{typeof(Program).Assembly.GetName().Name!}.appsettings.json";
+                    builder.AddJsonFile(appSettingsFile, optional: true, reloadOnChange: true);
                 }
             )
             .ConfigureLogging(logging =>

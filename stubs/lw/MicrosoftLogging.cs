@@ -13,12 +13,12 @@ namespace lw.log.microsoft
     /// </summary>
     public static class LogLevels
     {
-        public static MsLogLevel? ToMs(LogLevel? level) => level == null ? null : (MsLogLevel)(int)level.Value;
+        public static MsLogLevel? ToMs(LogLevel? level) => level == null ? null : (MsLogLevel)level.Value;
 
         /// <summary>
         /// Null for no level or a name that is not a Microsoft.Extensions.Logging level.
         /// </summary>
-        public static LogLevel? FromMs(string? msLogLevel) => Enum.TryParse<MsLogLevel>(msLogLevel, true, out var level) ? (LogLevel)(int)level : null;
+        public static LogLevel? FromMs(string? msLogLevel) => Enum.TryParse<MsLogLevel>(msLogLevel, true, out var level) ? (LogLevel)level : null;
     }
 
     public static class LoggingBuilderExtensions
