@@ -106,12 +106,12 @@ namespace package_create
                 var onlyName = PathUtil.SanitizeFilename(args.Name);
                 var vhdFileName = onlyName + ".vhd";
                 // files staged in temp, uploaded to args.Path when done
-                var stagingSubPath1 = Path.Combine(stagingSubPath, onlyName);
-                var stagingVhdFile = Path.Combine(stagingSubPath1, vhdFileName);
-                var stagingShadowVhdFile = Path.Combine(stagingSubPath1, "shadow-" + vhdFileName);
-                var stagingXmlFile = Path.Combine(stagingSubPath1, onlyName + ".package.xml");
-                var stagingIcoFile = Path.Combine(stagingSubPath1, onlyName + ".package.ico");
-                var stagingFA1File = Path.Combine(stagingSubPath1, vhdFileName + ".exe");
+                var stagingPackagePath = Path.Combine(stagingSubPath, onlyName);
+                var stagingVhdFile = Path.Combine(stagingPackagePath, vhdFileName);
+                var stagingShadowVhdFile = Path.Combine(stagingPackagePath, "shadow-" + vhdFileName);
+                var stagingXmlFile = Path.Combine(stagingPackagePath, onlyName + ".package.xml");
+                var stagingIcoFile = Path.Combine(stagingPackagePath, onlyName + ".package.ico");
+                var stagingFA1File = Path.Combine(stagingPackagePath, vhdFileName + ".exe");
                 // final locations:
                 var finalSubPath = args.Path;
                 var finalVhdFile = CPath.Combine(finalSubPath, Path.GetFileName(stagingVhdFile));
@@ -129,7 +129,7 @@ namespace package_create
 
                 // A new package never replaces an existing one; extend that instead.
                 if (storageFile.Exists(finalVhdFile)) { throw new ArgumentException($"{nameof(finalVhdFile)}: '{finalVhdFile}' already exists"); }
-                Directory.CreateDirectory(stagingSubPath1);
+                Directory.CreateDirectory(stagingPackagePath);
 
                 packageXml = null;
                 try
@@ -140,7 +140,7 @@ namespace package_create
                     {
                         Log.Debug("not capturing, only installing");
                         var exitCode = RunInstallers(args, installerTempPath, out _, out _);
-                        Directory.Delete(stagingSubPath1, true);
+                        Directory.Delete(stagingPackagePath, true);
                         Directory.Delete(installerTempPath, true);
                         return exitCode;
                     }
@@ -172,7 +172,7 @@ namespace package_create
                         iconBmp = Ico.ExtractBmp(lnkFile) ?? new byte[] { };
                         if (args.Test == true)
                         {
-                            WriteIcoBmp(stagingSubPath1, newPaths, lnkFile, ref iconBmp);
+                            WriteIcoBmp(stagingPackagePath, newPaths, lnkFile, ref iconBmp);
                         }
                     }
                     if (newPaths.Count > 0)
@@ -205,11 +205,11 @@ namespace package_create
 
                     if (args.DontCreateFlexAppOne != true)
                     {
-                        CsWinClient.Bundle(stagingSubPath1, args.FlexAppOneCliOverride, iconBmp);
+                        CsWinClient.Bundle(stagingPackagePath, args.FlexAppOneCliOverride, iconBmp);
                     }
 
                     // Other packages may share the folder, so only this package's files are written.
-                    Log.Debug($"Uploading from '{stagingSubPath1}' to '{finalSubPath}'");
+                    Log.Debug($"Uploading from '{stagingPackagePath}' to '{finalSubPath}'");
                     if (!storageDir.Exists(finalSubPath)) { storageDir.CreateDirectory(finalSubPath); }
                     storageFile.Upload(stagingXmlFile, finalXmlFile);
                     storageFile.Upload(stagingVhdFile, finalVhdFile);
@@ -218,7 +218,7 @@ namespace package_create
                     if (args.Test == true)
                     {
                         // The shortcuts' .bmp files are left beside the package to show what was captured.
-                        foreach (var bmpFile in Directory.GetFiles(stagingSubPath1, "*.bmp")) { storageFile.Upload(bmpFile, CPath.Combine(finalSubPath, Path.GetFileName(bmpFile))); }
+                        foreach (var bmpFile in Directory.GetFiles(stagingPackagePath, "*.bmp")) { storageFile.Upload(bmpFile, CPath.Combine(finalSubPath, Path.GetFileName(bmpFile))); }
                     }
 
                     if (!string.IsNullOrEmpty(args.PackagesXml))
@@ -248,7 +248,7 @@ namespace package_create
                         }
                     }
 
-                    Directory.Delete(stagingSubPath1, true);
+                    Directory.Delete(stagingPackagePath, true);
                     Directory.Delete(installerTempPath, true);
                     return installerExitCode;
                 }
@@ -257,7 +257,7 @@ namespace package_create
                     Log.Error($"error : {e.GetType().Name} {e.Message} {e.StackTrace}");
                     Log.Error($"inner : {e.InnerException?.GetType().Name} {e.InnerException?.Message} {e.InnerException?.StackTrace}");
 
-                    CreateUndo(stagingSubPath1, installerTempPath, stagingVhdFile, mountPath);
+                    CreateUndo(stagingPackagePath, installerTempPath, stagingVhdFile, mountPath);
 
                     if (e is InstallerTimeoutException)
                     {
@@ -456,9 +456,9 @@ namespace package_create
         /// Best effort, as ExtendUndo: each step runs even when one before it fails. What the
         /// installers wrote is taken off the profile again.
         /// </summary>
-        private static void CreateUndo(string stagingSubPath, string installerTempPath, string vhdFile, string mountPath)
+        private static void CreateUndo(string stagingPackagePath, string installerTempPath, string vhdFile, string mountPath)
         {
-            Log.MethodParams(stagingSubPath, installerTempPath, vhdFile, mountPath);
+            Log.MethodParams(stagingPackagePath, installerTempPath, vhdFile, mountPath);
             var steps = new Action[]
             {
                 CsWebClient.EndCapture,
@@ -466,7 +466,7 @@ namespace package_create
                 () => CsWinClient.Reverse(mountPath),
                 CsWinClient.Stop,
                 () => global::vhd_df.Vhd.Unmount(vhdFile, mountPath),
-                () => { if (Directory.Exists(stagingSubPath)) { Directory.Delete(stagingSubPath, true); } },
+                () => { if (Directory.Exists(stagingPackagePath)) { Directory.Delete(stagingPackagePath, true); } },
                 () => { if (Directory.Exists(installerTempPath)) { Directory.Delete(installerTempPath, true); } },
                 () => { if (Directory.Exists(mountPath)) { Directory.Delete(mountPath, true); } }
             };

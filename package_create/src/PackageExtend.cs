@@ -133,14 +133,14 @@ namespace package_create
                 var vhdFileName = Path.GetFileName(args.Path);
                 var onlyName = Path.GetFileNameWithoutExtension(args.Path);
                 // files staged in temp, reverts to args when done
-                var stagingSubPath1 = Path.Combine(stagingSubPath, onlyName);
+                var stagingPackagePath = Path.Combine(stagingSubPath, onlyName);
                 // if mounted, this should be accessible
-                var stagingVhdFile = Path.Combine(stagingSubPath1, vhdFileName);
+                var stagingVhdFile = Path.Combine(stagingPackagePath, vhdFileName);
                 // files staged in temp, upload to args.Path when done
-                var stagingShadowVhdFile = CPath.Combine(stagingSubPath1, "shadow-" + vhdFileName);
-                var stagingXmlFile = Path.Combine(stagingSubPath1, onlyName + ".package.xml");
-                var stagingIcoFile = Path.Combine(stagingSubPath1, onlyName + ".package.ico");
-                var stagingFA1File = CPath.Combine(stagingSubPath1, vhdFileName + ".exe");
+                var stagingShadowVhdFile = CPath.Combine(stagingPackagePath, "shadow-" + vhdFileName);
+                var stagingXmlFile = Path.Combine(stagingPackagePath, onlyName + ".package.xml");
+                var stagingIcoFile = Path.Combine(stagingPackagePath, onlyName + ".package.ico");
+                var stagingFA1File = CPath.Combine(stagingPackagePath, vhdFileName + ".exe");
                 // final locations:
                 var finalSubPath = Path.GetDirectoryName(args.Path);
                 var finalVhdFile = Path.Combine(finalSubPath, Path.GetFileName(stagingVhdFile));
@@ -179,7 +179,7 @@ namespace package_create
                 if (global::System.IO.File.Exists(stagingXmlFile)) { throw new ArgumentException($"{nameof(stagingXmlFile)}: '{stagingXmlFile}' already exists"); }
                 if (global::System.IO.File.Exists(stagingIcoFile)) { throw new ArgumentException($"{nameof(stagingIcoFile)}: '{stagingIcoFile}' already exists"); }
                 if (!global::System.IO.File.Exists(args.Installer)) { throw new ArgumentException($"installer: '{args.Installer}' does not exist"); }
-                if (!Directory.Exists(stagingSubPath1)) { Directory.CreateDirectory(stagingSubPath1); }
+                if (!Directory.Exists(stagingPackagePath)) { Directory.CreateDirectory(stagingPackagePath); }
 
                 // packageXml is an out parameter, so it must be assigned before the try block. It
                 // stays null on the early return and on installer failures.
@@ -300,7 +300,7 @@ namespace package_create
                         iconBmp = Ico.ExtractBmp(lnkFile) ?? new byte[] { };
                         if (args.Test == true)
                         {
-                            PackageCreate.WriteIcoBmp(stagingSubPath1, newPaths, lnkFile, ref iconBmp);
+                            PackageCreate.WriteIcoBmp(stagingPackagePath, newPaths, lnkFile, ref iconBmp);
                         }
                     }
                     // the package ico is just a repackage of the captured icos
@@ -381,10 +381,10 @@ namespace package_create
                     
                     if (args.DontCreateFlexAppOne != true)
                     {
-                        CsWinClient.Bundle(stagingSubPath1, args.FlexAppOneCliOverride, iconBmp);
+                        CsWinClient.Bundle(stagingPackagePath, args.FlexAppOneCliOverride, iconBmp);
                     }
 
-                    Log.Debug($"Uploading from '{stagingSubPath1}' to '{finalSubPath}'");
+                    Log.Debug($"Uploading from '{stagingPackagePath}' to '{finalSubPath}'");
                     // The destination folder keeps its other packages: the uploads below
                     // overwrite this package's own files.
                     storageDir.CreateDirectory(finalSubPath);
@@ -421,7 +421,7 @@ namespace package_create
                     
                     // Staging and installer temp folders are removed only on success. On failure,
                     // ExtendUndo removes them.
-                    Directory.Delete(stagingSubPath1, true);
+                    Directory.Delete(stagingPackagePath, true);
                     Directory.Delete(installerTempPath, true);
                     return installerExitCode;
                     
@@ -437,7 +437,7 @@ namespace package_create
                     Log.Error($"inner : {e.InnerException?.GetType().Name} {e.InnerException?.Message} {e.InnerException?.StackTrace}");
                     
                     // UNDO these changes
-                    ExtendUndo(stagingSubPath1, installerTempPath, stagingVhdFile, stagingXmlFile, stagingIcoFile, finalSubPath, mountPath);
+                    ExtendUndo(stagingPackagePath, installerTempPath, stagingVhdFile, stagingXmlFile, stagingIcoFile, finalSubPath, mountPath);
                     
                     // An installer timeout or exit-code mismatch is reported through the return
                     // value instead of an exception, after the undo has run. The caller therefore
@@ -478,9 +478,9 @@ namespace package_create
         /// disk that was never mounted, does not stop the steps after it. The uploaded files in the
         /// final folder are not touched here.
         /// </summary>
-        private static void ExtendUndo(string stagingSubPath, string installerTempPath, string vhdFile, string xmlFile, string icoFile, string finalSubPath, string mountPath)
+        private static void ExtendUndo(string stagingPackagePath, string installerTempPath, string vhdFile, string xmlFile, string icoFile, string finalSubPath, string mountPath)
         {
-            Log.MethodParams(stagingSubPath, installerTempPath, vhdFile, xmlFile, icoFile, finalSubPath, mountPath);
+            Log.MethodParams(stagingPackagePath, installerTempPath, vhdFile, xmlFile, icoFile, finalSubPath, mountPath);
             TryEat(CsWebClient.EndCapture);
             TryEat(() => CsWinClient.ClearDifferentialPaths());
             TryEat(() => CsWinClient.Reverse(mountPath));
@@ -489,7 +489,7 @@ namespace package_create
             TryEat(() => PackageXmlSerializer.Delete(xmlFile));
             TryEat(() => global::vhd_df.Vhd.Unmount(vhdFile, mountPath));
             TryEat(() => global::vhd_df.Vhd.Delete(vhdFile));
-            TryEat(() => { if (Directory.Exists(stagingSubPath)) { Directory.Delete(stagingSubPath, true); } });
+            TryEat(() => { if (Directory.Exists(stagingPackagePath)) { Directory.Delete(stagingPackagePath, true); } });
             TryEat(() => { if (Directory.Exists(installerTempPath)) { Directory.Delete(installerTempPath, true); } });
             TryEat(() => { if (Directory.Exists(mountPath)) { Directory.Delete(mountPath, true); } });
         }
